@@ -2,7 +2,6 @@ using System.Text;
 
 namespace BudgieBackupSysTray
 {
-    internal enum ReadinessSeverity { Ok = 0, Warning = 1, Error = 2 }
 
     internal sealed class ReadinessCheck
     {

@@ -93,7 +93,7 @@ internal static class ServerStatus
     public static event Action<ServerStatusResult>? Changed;
 
     /// <summary>Background poll timer.</summary>
-    private static Timer? _timer;
+    private static System.Threading.Timer? _timer;
 
     /// <summary>Interlocked guard so a slow check cannot overlap the next one.</summary>
     private static int _busy;
@@ -288,7 +288,7 @@ internal static class ServerStatus
                 $"then every {AppConstants.ServerStatusPollInterval.TotalMinutes:0} minutes.");
             // A zero due time fires the first check at once. The infinite period makes the timer
             // one-shot, so every later tick comes only from Rearm.
-            _timer = new Timer(
+            _timer = new System.Threading.Timer(
                 OnTimerTick,
                 state: null,
                 dueTime: TimeSpan.Zero,
