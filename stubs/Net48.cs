@@ -1,0 +1,54 @@
+// net48 gaps: members of the newer .NET the files were written for that neither net48, Mono
+// nor the Polyfill package has. Given once here as C# 14 extension members, so the callers stay
+// as they are.
+using System.Net.Sockets;
+using System.Security.Principal;
+
+namespace System.Windows.Forms
+{
+    public enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
+}
+
+internal static class Net48Gaps
+{
+    extension(Environment)
+    {
+        /// <summary>True when the process runs as an administrator (root under Mono).</summary>
+        public static bool IsPrivilegedProcess
+        {
+            get
+            {
+                using var identity = WindowsIdentity.GetCurrent();
+                return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+            }
+        }
+    }
+
+    extension(Application)
+    {
+        /// <summary>net48 takes its DPI mode from the manifest; nothing to switch at run time.</summary>
+        public static bool SetHighDpiMode(HighDpiMode mode) => false;
+    }
+
+    extension(TcpListener listener)
+    {
+        /// <summary>Stopping the listener is what ends a pending accept on net48.</summary>
+        public async Task<TcpClient> AcceptTcpClientAsync(CancellationToken cancellationToken)
+        {
+            using (cancellationToken.Register(listener.Stop))
+            {
+                try { return await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
+                catch (Exception) when (cancellationToken.IsCancellationRequested)
+                {
+                    throw new OperationCanceledException(cancellationToken);
+                }
+            }
+        }
+    }
+
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>net48's dialog always shows the description inside it.</summary>
+        public bool UseDescriptionForTitle { get => false; set { } }
+    }
+}
