@@ -48,7 +48,7 @@ internal sealed class AboutForm : Form
 			Height = 64,
 			Padding = new Padding(12, 10, 12, 6),
 			Text =
-				$"{AppConstants.DisplayName} System Tray  v{AppConstants.Version}\r\n" +
+				$"{AppConstants.AppName} System Tray  v{AppConstants.Version}\r\n" +
 				$"{AppConstants.CompanyName}  -  {UpdateLocations.LocationManualFallback}",
 			Font = new System.Drawing.Font(Font.FontFamily, Font.Size + 1.5F, System.Drawing.FontStyle.Regular)
 		};
@@ -123,7 +123,7 @@ internal sealed class AboutForm : Form
 				Application.DoEvents();
 				DialogLog.Show(this,
 					"Logging is disabled - no writable folder was found.",
-					AppConstants.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+					AppConstants.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
 				return;
 			}
 			ProcessLauncher.OpenFolder(folder);
@@ -259,12 +259,12 @@ internal sealed class AboutForm : Form
 		sb.AppendLine($"Effective state : {(AppPaths.IsRunAtStartupEnabled() ? "ENABLED" : "DISABLED")}");
 		sb.AppendLine();
 		sb.AppendLine(@"Mechanism (what Windows actually reads):");
-		sb.AppendLine($@"    HKCU\{AppConstants.WindowsRunRegistryPath}");
-		sb.AppendLine($@"        {AppConstants.StartWithWindowsRegistryValueName} = {runCommand ?? "(not set)"}");
+		sb.AppendLine($@"    HKCU\{AppConstants.RunKey}");
+		sb.AppendLine($@"        {AppConstants.RunValueName} = {runCommand ?? "(not set)"}");
 		sb.AppendLine();
 		sb.AppendLine(@"Intent (our own record, for the installer and sibling apps):");
-		sb.AppendLine($@"    HKCU\{AppConstants.RegistryPath}");
-		sb.AppendLine($@"        {AppConstants.StartWithWindowsPreferenceValueName} = {(preference.HasValue ? (preference.Value ? "True" : "False") : "(not set)")}");
+		sb.AppendLine($@"    HKCU\{AppConstants.RegSettingsKey}");
+		sb.AppendLine($@"        {AppConstants.ValStartOnStartup} = {(preference.HasValue ? (preference.Value ? "True" : "False") : "(not set)")}");
 		sb.AppendLine();
 		var (startupPath, startupSource) = AppPaths.GetStartupTarget();
 		sb.AppendLine(@"Target exe (the INSTALLED copy, not this process):");
@@ -284,7 +284,7 @@ internal sealed class AboutForm : Form
 		sb.AppendLine("-- Server status ------------------------------------------------");
 		var status = ServerStatus.Current;
 		var autoEnabled = ServerStatus.IsAutoCheckEnabled();
-		sb.AppendLine($"Status page     : {ServerStatus.StatusPageUrl}");
+		sb.AppendLine($"Status page     : {AppConstants.StatusPageUrl}");
 		sb.AppendLine($"Current status  : {status.Caption}");
 		// DateTime.MinValue marks a status that has never been checked. Printing it would show
 		// year 0001.
@@ -293,10 +293,10 @@ internal sealed class AboutForm : Form
 		sb.AppendLine();
 		sb.AppendLine($"Auto-check      : {(autoEnabled ? "ENABLED" : "DISABLED")} " +
 		               $"(every {AppConstants.ServerStatusPollInterval.TotalMinutes:0} minutes when enabled)");
-		sb.AppendLine($@"    HKCU\{AppConstants.RegistryPath}");
+		sb.AppendLine($@"    HKCU\{AppConstants.RegSettingsKey}");
 		// Shows the value as 1 or 0, worked out from IsAutoCheckEnabled, not the raw registry
 		// text.
-		sb.AppendLine($@"        {AppConstants.AutoCheckServerStatusValueName} = {(autoEnabled ? 1 : 0)}");
+		sb.AppendLine($@"        {AppConstants.ValAutoCheckServerStatus} = {(autoEnabled ? 1 : 0)}");
 
 		return sb.ToString();
 	}
@@ -310,7 +310,7 @@ internal sealed class AboutForm : Form
 			Clipboard.SetText(_details.Text);
 			DebugScreenshot.ScreenshotScreenAndSave(this, "About Diagnostics Copied");
 			Application.DoEvents();
-			DialogLog.Show(this, "Diagnostics copied to the clipboard.", AppConstants.DisplayName);
+			DialogLog.Show(this, "Diagnostics copied to the clipboard.", AppConstants.AppName);
 		}
 		catch (Exception ex)
 		{
@@ -318,7 +318,7 @@ internal sealed class AboutForm : Form
 			DebugScreenshot.ScreenshotScreenAndSave(this, "About Clipboard Failed");
 			Application.DoEvents();
 			DialogLog.Show(this, "Could not write to the clipboard.",
-				AppConstants.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				AppConstants.AppName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
 		}
 	}
 }

@@ -347,3 +347,26 @@ internal static class DebugFolders
         } );
     }
 }
+
+/// <summary>One application's resolved debug-log folder and the file patterns its logs are written under.</summary>
+internal sealed class DebugAppFolder
+{
+    public string AppName { get; init; } = "";
+    public string Folder { get; init; } = "";
+    public string Source { get; init; } = "";
+    public bool Exists => Directory.Exists( Folder );
+    public string LogPattern => AppName + "-Debug-Log-*.txt";
+    public string DialogPattern => AppName + "-Debug-Dialogs-*.txt";
+    public string EventLogPattern => AppName + "-Debug-EventLogs-*.txt";
+    public string PngPattern => "*-" + AppName + "-*.png";
+}
+
+/// <summary>What "Clear all log folders" did.</summary>
+internal sealed class ClearResult
+{
+    public List<string> Notes { get; } = new();
+    public int Deleted;
+    public int Skipped;
+    public int Failed;
+    public long BytesFreed;
+}

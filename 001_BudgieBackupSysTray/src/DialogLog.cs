@@ -43,12 +43,12 @@ namespace BudgieBackupSysTray
             MessageBoxButtons buttons = MessageBoxButtons.OK,
             MessageBoxIcon icon = MessageBoxIcon.None,
             MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Button1,
-            [CallerMemberName] string callerMember = "", [CallerFilePath] string callerFile = "",
+            [CallerMemberName] string caller = "", [CallerFilePath] string callerFile = "",
             [CallerLineNumber] int callerLine = 0)
         {
             // The id pairs this entry with the CLOSED line written by RecordResult once the user
             // answers.
-            int id = CaptureMessageBox(text, caption, buttons, icon, callerMember, callerFile, callerLine);
+            int id = CaptureMessageBox(text, caption, buttons, icon, caller, callerFile, callerLine);
             DialogResult result = MessageBox.Show(text, caption, buttons, icon, defaultButton);
             RecordResult(id, result.ToString());
             return result;
@@ -62,10 +62,10 @@ namespace BudgieBackupSysTray
             MessageBoxButtons buttons = MessageBoxButtons.OK,
             MessageBoxIcon icon = MessageBoxIcon.None,
             MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Button1,
-            [CallerMemberName] string callerMember = "", [CallerFilePath] string callerFile = "",
+            [CallerMemberName] string caller = "", [CallerFilePath] string callerFile = "",
             [CallerLineNumber] int callerLine = 0)
         {
-            int id = CaptureMessageBox(text, caption, buttons, icon, callerMember, callerFile, callerLine);
+            int id = CaptureMessageBox(text, caption, buttons, icon, caller, callerFile, callerLine);
             DialogResult result = owner == null
                 ? MessageBox.Show(text, caption, buttons, icon, defaultButton)
                 : MessageBox.Show(owner, text, caption, buttons, icon, defaultButton);

@@ -129,4 +129,10 @@ namespace BudgieBackupSysTray
             }
         }
     }
+
+    /// <summary>One item per value the repair checked.</summary>
+    internal sealed class RegistryRepairReport
+    {
+        public List<RegistryRepairItem> Items { get; } = new List<RegistryRepairItem>();
+    }
 }

@@ -10,7 +10,7 @@ namespace RunBudgieBackupFile;
 // Lines are stamped "HH:mm:ss.fff [Tnnn]" with the calling thread id.
 public static class VerboseLog
 {
-    private const string AppName = "RunBudgieBackupFile";
+    private static readonly string AppName = typeof(VerboseLog).Assembly.GetName().Name;
     private const string SuiteFolderName = "Budgie Backup";
 
     // Every file the session writes carries the same timestamp, so a support
@@ -23,16 +23,16 @@ public static class VerboseLog
     /// The stamp is fixed once per process, so all three names always share it and every file of
     /// one run sorts together.
     /// </summary>
-    private static string LogFileName => "RunBudgieBackupFile-Debug-Log-" + SessionStamp + ".txt";
-    private static string DialogFileName => "RunBudgieBackupFile-Debug-Dialogs-" + SessionStamp + ".txt";
-    private static string EventFileName => "RunBudgieBackupFile-Debug-EventLogs-" + SessionStamp + ".txt";
+    private static string LogFileName => AppName + "-Debug-Log-" + SessionStamp + ".txt";
+    private static string DialogFileName => AppName + "-Debug-Dialogs-" + SessionStamp + ".txt";
+    private static string EventFileName => AppName + "-Debug-EventLogs-" + SessionStamp + ".txt";
 
     // Override where Critical events are written. Leave empty to use the
     // "Application" log (visible in Event Viewer) - note that redistributed
     // apps cannot create a new source at runtime without elevation, so the
     // Application log is the reliable choice. Use "RunBudgieBackupFile" only if your setup
     // creates a dedicated log during installation.
-    private static string EventLogSourceName = "RunBudgieBackupFile";
+    private static string EventLogSourceName = AppName;
     /// <summary>
     /// WriteEventLog passes only the source name; this value is used when registering the source
     /// and as a label in the companion file.
@@ -147,7 +147,7 @@ public static class VerboseLog
                 // Both preferred locations refused - logging off, and the only
                 // trace of that fact is the Application event log.
                 WriteEventLog(
-                    "RunBudgieBackupFile: Error creating the debug folder."
+                    AppName + ": Error creating the debug folder."
                     + Environment.NewLine + "Tried: " + PreferredFolder
                     + Environment.NewLine + "Tried: " + FallbackFolder
                     + Environment.NewLine + Environment.NewLine + "Logging will be disabled.",
@@ -190,7 +190,7 @@ public static class VerboseLog
 
         // Divider is -1, so it passes the level check at any MaxLogLevel of Normal or above.
         Log(new string('=', 200), LogLevel.Divider);
-        Log($"RunBudgieBackupFile Application Session Started");
+        Log($"{AppName} Application Session Started");
         Log($"- EXE:            {Environment.ProcessPath ?? AppContext.BaseDirectory}", LogLevel.High);
         Log($"- Base Dir:       {AppContext.BaseDirectory}", LogLevel.High);
         Log($"- Current Dir:    {Environment.CurrentDirectory}", LogLevel.High);
@@ -279,7 +279,7 @@ public static class VerboseLog
             // A failed log write must not be invisible just because logging is
             // what failed - report it in the Application event log.
             WriteEventLog(
-                "RunBudgieBackupFile: Log Write Exception: "
+                AppName + ": Log Write Exception: "
                 + Environment.NewLine + ex.Message,
                 EventLogEntryType.Error, 800);
         }
@@ -331,7 +331,7 @@ public static class VerboseLog
     /// </summary>
     public static void Shutdown(string reason)
     {
-        Log($"RunBudgieBackupFile shutting down ({reason})");
+        Log($"{AppName} shutting down ({reason})");
         Log(new string('=', 200), LogLevel.Divider);
         Close();
     }
@@ -373,7 +373,7 @@ public static class VerboseLog
         catch (Exception ex)
         {
             WriteEventLog(
-                "RunBudgieBackupFile: Closing Log Lock Exception: "
+                AppName + ": Closing Log Lock Exception: "
                 + Environment.NewLine + ex.Message,
                 EventLogEntryType.Error, 800);
         }
