@@ -90,7 +90,7 @@ internal static class AppConstants
     public static readonly TimeSpan SchTasksTimeout = TimeSpan.FromSeconds(45);
 
     /// <summary>Highest .budgiebackup format version the suite understands.</summary>
-    public const int BudgieBackupMaxFormatVersion = 15;
+    public const int BudgieBackupMaxFormatVersion = 16;
 
     /// <summary>
     /// The extension includes the leading dot, so it can be compared directly with

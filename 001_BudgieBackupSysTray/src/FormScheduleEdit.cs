@@ -497,8 +497,8 @@ namespace BudgieBackupSysTray
             Im("Steps", _info.Steps.Count(s => s.Checked) + " of " + _info.Steps.Count + " ticked, " + _info.CopyStepCount + " of them copy data",
                 "A file with no copy steps backs nothing up");
             // Newer formats are still listed, only marked orange.
-            Im("Format version", "v" + _info.FormatVersion, "This build reads up to v15",
-                _info.FormatVersion > 15 ? Color.DarkOrange : null);
+            Im("Format version", "v" + _info.FormatVersion, $"This build reads up to v{AppConstants.BudgieBackupMaxFormatVersion}",
+                _info.FormatVersion > AppConstants.BudgieBackupMaxFormatVersion ? Color.DarkOrange : null);
 
             var last = _info.LastRun;
             Im("Runs recorded", _info.TotalRuns == 0 ? "Never run" : $"{_info.TotalRuns} ({_info.TotalRunsSuccess} ok, {_info.TotalRunsErrors} failed)" + (last != null ? " · last: " + last.Summary : ""),

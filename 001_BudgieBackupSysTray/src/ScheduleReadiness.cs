@@ -128,12 +128,11 @@ namespace BudgieBackupSysTray
             Add(report, "File", ReadinessSeverity.Ok, $"\"{info.BackupName}\" read (format v{info.FormatVersion}, saved {info.FileWrittenLocal:yyyy-MM-dd HH:mm}).",
                 $"{info.CopyStepCount} copy step(s), {info.Steps.Count(s => s.Checked)} of {info.Steps.Count} steps ticked.", "");
 
-            // 15 is the newest format this code knows. Newer files are still checked, but only
-            // with a warning.
-            if (info.FormatVersion > 15)
+            // Newer files than this code knows are still checked, but only with a warning.
+            if (info.FormatVersion > AppConstants.BudgieBackupMaxFormatVersion)
             {
                 Add(report, "File", ReadinessSeverity.Warning,
-                    $"The file is format v{info.FormatVersion}; this build knows v{15}.",
+                    $"The file is format v{info.FormatVersion}; this build knows v{AppConstants.BudgieBackupMaxFormatVersion}.",
                     "It was written by a newer Budgie Backup than the one on this PC. The header fields checked here " +
                     "were read, but a newer file can contain steps this version has never heard of, and Run Budgie " +
                     "Backup will say so when it opens it.",

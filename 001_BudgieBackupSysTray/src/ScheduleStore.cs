@@ -191,8 +191,8 @@ internal static class ScheduleStore
             // Unknown names and duplicates are dropped. An empty or missing value gives no days,
             // and DaysText then falls back to the start date's weekday.
             entry.Days = Str(key, ValDays)
-                .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                .Select(s => Enum.TryParse(s, ignoreCase: true, out DayOfWeek d) ? (DayOfWeek?)d : null)
+                .Split(',')
+                .Select(s => Enum.TryParse(s.Trim(), ignoreCase: true, out DayOfWeek d) ? (DayOfWeek?)d : null)
                 .Where(d => d.HasValue)
                 .Select(d => d!.Value)
                 .Distinct()
