@@ -509,7 +509,7 @@ internal static class ServerStatus
         }
 
         string body;
-        const string statusUrl = "https://braroren.instatus.com/summary.json";
+        string statusUrl = UpdateLocations.Resolve("LocationStatusJSON", AppConstants.StatusSummaryJsonUrl);
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, statusUrl);

@@ -13,7 +13,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private readonly ContextMenuStrip _menu = new ContextMenuStrip { ShowItemToolTips = true };
     private readonly SynchronizationContext _ui;
     private readonly ShowInstanceWindow _showWindow;
-    private ToolStripMenuItem _statusItem = null!, _autoCheckItem = null!, _startWithWindowsItem = null!;
+    private ToolStripMenuItem _schedulesItem = null!, _statusItem = null!, _autoCheckItem = null!, _startWithWindowsItem = null!;
 
     public TrayApplicationContext(bool startMinimised)
     {
@@ -38,6 +38,12 @@ internal sealed class TrayApplicationContext : ApplicationContext
     {
         Add(_menu.Items, "&Create Budgie Backup File...", () => Launch(BudgieApp.Create));
         Add(_menu.Items, "&Run Budgie Backup File...", () => Launch(BudgieApp.Run));
+        _menu.Items.Add(new ToolStripSeparator());
+        _schedulesItem = Sub(_menu.Items, "Sc&hedules");
+        Add(_menu.Items, "Fav F&olders...", () => ShowDialog(new FormFavFolders(AppIcon.Icon)));
+        Add(_menu.Items, "Fav &Files...", () => ShowDialog(new FormFavFiles(AppIcon.Icon)));
+        Add(_menu.Items, "Fi&nd backup files...", () => ShowDialog(new FormSearchBudgieBackup(AppIcon.Icon)));
+        Add(_menu.Items, "Sync i&Phone photos...", () => ShowDialog(new FormReceiveIPhonePhotos(AppIcon.Icon)));
         _menu.Items.Add(new ToolStripSeparator());
 
         var programs = Sub(_menu.Items, "&Programs");
@@ -106,6 +112,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     /// <summary>Reads the settings the menu shows, so it is current each time it opens.</summary>
     private void RefreshMenu()
     {
+        ScheduleMenu.Fill(_schedulesItem);
         _startWithWindowsItem.Checked = AppPaths.IsRunAtStartupEnabled();
         _autoCheckItem.Checked = ServerStatus.IsAutoCheckEnabled();
         ShowServerStatus(ServerStatus.Current);

@@ -30,7 +30,7 @@ internal static class UpdateLocations
     /// Reads one value under HKCU and returns it trimmed, or the fallback. Every failure path logs
     /// its reason, and nothing is thrown to the caller.
     /// </summary>
-    private static string Resolve(string valueName, string fallback)
+    internal static string Resolve(string valueName, string fallback)
     {
         string? raw;
         try
