@@ -114,16 +114,6 @@ public enum BenchmarkSizeClass
     Large,
 }
 
-/// <summary>How a backup exclusion is matched against paths.</summary>
-public enum BackupExclusionKind
-{
-    /// <summary>The saved path is an absolute folder.</summary>
-    FolderPath,
-    /// <summary>The saved path is an absolute file.</summary>
-    FilePath,
-    /// <summary>The saved text is a bare name pattern.</summary>
-    NamePattern,
-}
 /// <summary>How a benchmark run ended.</summary>
 public enum BenchmarkOutcome
 {
