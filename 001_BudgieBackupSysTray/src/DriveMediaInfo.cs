@@ -58,6 +58,13 @@ namespace BudgieBackupSysTray
         private static readonly Dictionary<string, string> _physicalDiskCache =
             new(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>Forgets both caches, so a drive swapped since is detected again.</summary>
+        public static void ResetCache()
+        {
+            lock (_driveKindCache) _driveKindCache.Clear();
+            lock (_physicalDiskCache) _physicalDiskCache.Clear();
+        }
+
         /// <summary>
         /// Classifies the drive that a path lives on. Pass a directory or file
         /// path; returns "" for an empty path, KindUnknown where media type
