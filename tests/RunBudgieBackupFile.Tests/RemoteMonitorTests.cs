@@ -7,14 +7,6 @@ using Xunit;
 
 public class RemoteMonitorTests
 {
-    static RemoteMonitorTests()
-    {
-        // Mono keeps HKCU under $HOME/.mono/registry: a temporary HOME keeps the session values apart.
-        string home = Path.Combine(Path.GetTempPath(), "bb-remote-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(home);
-        Environment.SetEnvironmentVariable("HOME", home);
-    }
-
     internal static (int Status, string Head, string Body) Http(int port, string method, string path, string body = "", string cookie = "")
     {
         using var client = new TcpClient("127.0.0.1", port);
