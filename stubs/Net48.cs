@@ -51,4 +51,15 @@ internal static class Net48Gaps
         /// <summary>net48's dialog always shows the description inside it.</summary>
         public bool UseDescriptionForTitle { get => false; set { } }
     }
+
+    extension(System.IO.Compression.CompressionLevel)
+    {
+        /// <summary>net48's strongest level is Optimal.</summary>
+        public static System.IO.Compression.CompressionLevel SmallestSize => System.IO.Compression.CompressionLevel.Optimal;
+    }
+
+    extension(Task task)
+    {
+        public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    }
 }

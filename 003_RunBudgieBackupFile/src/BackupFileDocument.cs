@@ -14,8 +14,6 @@ using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using QRCoder;
-using SevenZip;
 
 namespace RunBudgieBackupFile
 {
@@ -389,7 +387,6 @@ namespace RunBudgieBackupFile
             // GetCompressionLevel, so the name round-trips.
             switch (GetCompressionLevel())
             {
-                case System.IO.Compression.CompressionLevel.SmallestSize: return "Best (smallest, slow)";
                 case System.IO.Compression.CompressionLevel.Optimal:      return "Medium (balanced)";
                 case System.IO.Compression.CompressionLevel.Fastest:      return "Low (larger, fast)";
                 default:                                                  return "None (store, fastest)";

@@ -178,7 +178,7 @@ namespace RunBudgieBackupFile
                         // Creating the snapshot can block for seconds, so it runs off the calling
                         // thread. The snapshot is only recorded in _snapshots after CreateFor
                         // returns, so a failed create leaves nothing to release.
-                        var snap = await Task.Run(() => VssSnapshot.CreateFor(vol), token);
+                        var snap = await Task.Run(() => VssSnapshot.Create(vol), token);
                         _snapshots[vol] = snap;
                         // Immediately on disk: a crash right after this
                         // must not lose the ID the next run needs to release
@@ -348,7 +348,7 @@ namespace RunBudgieBackupFile
                             // enough for the total. The file is still planned.
                             try { len = f.Length; } catch { }
                             plan.Files.Add((f.FullName,
-                                f.FullName.Substring(plan.ScanRoot.TrimEnd('\\').Length).TrimStart('\\'), len));
+                                f.FullName.Substring(plan.ScanRoot.TrimEnd('\\').Length).TrimStart('\\', '/'), len));
                             plan.TotalBytes += len;
                             // Scan progress is reported every 1000 files rather than for each
                             // file, to keep the UI responsive on large trees.
@@ -466,7 +466,7 @@ namespace RunBudgieBackupFile
                                 }
                                 else
                                 {
-                                    rpResult = await Task.Run(() => CreateRestorePoint(rpName), token);
+                                    rpResult = await Task.Run(() => CreateWindowsRestorePoint(rpName), token);
                                 }
                                 Log($"Restore point: {rpResult.Message}");
                                 ReportPrep(
@@ -772,7 +772,7 @@ namespace RunBudgieBackupFile
                                         long flen = 0;
                                         try { flen = f.Length; } catch { }
                                         secplan.Files.Add((f.FullName,
-                                            f.FullName.Substring(destRoot.TrimEnd('\\').Length).TrimStart('\\'), flen));
+                                            f.FullName.Substring(destRoot.TrimEnd('\\').Length).TrimStart('\\', '/'), flen));
                                         secplan.TotalBytes += flen;
                                     }
                                     Interlocked.Add(ref _overallTotal, secplan.TotalBytes);
@@ -823,7 +823,7 @@ namespace RunBudgieBackupFile
                 if (plans.Count > 0)
                 {
                     ReportMessage("Validating backup - comparing source data against the destinations…");
-                    summary.ValidationText = await Task.Run(() => ValidateBackupFiles(plans), token);
+                    summary.ValidationText = await Task.Run(() => VerifyDestinations(doc, plans, summary), token);
                     Log("Backup validation finished.");
                 }
 

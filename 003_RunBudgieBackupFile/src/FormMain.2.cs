@@ -15,7 +15,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using RunBudgieBackupFile.Native;
 using RunBudgieBackupFile.UI;
 using System.Text.Encodings.Web;
 using System.IO.Compression;
@@ -23,7 +22,6 @@ using System.Windows.Forms;
 using System.Management;
 using System.Drawing.Printing;
 using System.Xml.XPath;
-using QRCoder;
 using RunBudgieBackupFile.Core;
 
 namespace RunBudgieBackupFile

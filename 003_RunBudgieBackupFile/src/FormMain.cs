@@ -1,10 +1,6 @@
 using Kx7;
-using Kx7.Core;
-using Kx7.UI;
 using Microsoft.Win32;
 using RunBudgieBackupFile.Core;
-using RunBudgieBackupFile.Models;
-using RunBudgieBackupFile.Services;
 using RunBudgieBackupFile.UI;
 using System;
 using System.Collections.Concurrent;

@@ -74,6 +74,16 @@ public sealed class VssSnapshot : IDisposable
     }
 
     /// <summary>
+    /// The volume a path lives on, in the form Create takes ("N:\"), or the share of a UNC path
+    /// (\\server\share); "" when the path has no root.
+    /// </summary>
+    public static string VolumeOf(string path)
+    {
+        try { return System.IO.Path.GetPathRoot(path) ?? ""; }
+        catch (ArgumentException) { return ""; }
+    }
+
+    /// <summary>
     /// Translates a live path to its equivalent inside this snapshot:
     /// N:\Online-Backups\... -> \\?\GLOBALROOT\Device\HarddiskVolumeShadowCopyM\Online-Backups\...
     /// </summary>
