@@ -73,29 +73,8 @@ public sealed class FormBenchmarkReport : Form
             BenchmarkReport.Verdict(_rows),
             BenchmarkReport.SmallFileNote(_rows),
         }.Where(s => !string.IsNullOrEmpty(s)));
-        var lblWords = new Label
-        {
-            Text = words,
-            Font = _fSub,
-            ForeColor = UiTheme.Text,
-            AutoSize = true,
-            MaximumSize = new Size(DialogWidth - PadLeft * 2, 0),
-            Location = new Point(PadLeft, y),
-        };
-        Controls.Add(lblWords);
-        y += string.IsNullOrEmpty(words) ? 0 : lblWords.PreferredSize.Height + 12;
-
-        var lblScore = new Label
-        {
-            Text = BenchmarkReport.ScoreExplanation,
-            Font = _fDetail,
-            ForeColor = UiTheme.Muted,
-            AutoSize = true,
-            MaximumSize = new Size(DialogWidth - PadLeft * 2, 0),
-            Location = new Point(PadLeft, y),
-        };
-        Controls.Add(lblScore);
-        y += lblScore.PreferredSize.Height + 14;
+        if (!string.IsNullOrEmpty(words)) y = AddWrapped(words, _fSub, UiTheme.Text, y) + 12;
+        y = AddWrapped(BenchmarkReport.ScoreExplanation, _fDetail, UiTheme.Muted, y) + 14;
 
         var btnClose = new Button
         {
@@ -122,6 +101,23 @@ public sealed class FormBenchmarkReport : Form
         CancelButton = btnClose;
 
         ClientSize = new Size(DialogWidth, y + 30 + 16);
+    }
+
+    // A label sized to its text wrapped at the dialog's width; returns the y below it.
+    private int AddWrapped(string text, Font font, Color colour, int y)
+    {
+        int width = DialogWidth - PadLeft * 2;
+        int height = TextRenderer.MeasureText(text, font, new Size(width, 0), TextFormatFlags.WordBreak).Height;
+        Controls.Add(new Label
+        {
+            Text = text,
+            Font = font,
+            ForeColor = colour,
+            AutoSize = false,
+            Location = new Point(PadLeft, y),
+            Size = new Size(width, height),
+        });
+        return y + height;
     }
 
     protected override void OnPaint(PaintEventArgs e)
