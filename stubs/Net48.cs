@@ -9,6 +9,15 @@ namespace System.Windows.Forms
     public enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
 }
 
+namespace System
+{
+    /// <summary>The one figure of the newer GCMemoryInfo that the callers read.</summary>
+    public readonly struct GCMemoryInfo
+    {
+        public long TotalAvailableMemoryBytes { get; init; }
+    }
+}
+
 internal static class Net48Gaps
 {
     extension(Environment)
@@ -50,5 +59,32 @@ internal static class Net48Gaps
     {
         /// <summary>net48's dialog always shows the description inside it.</summary>
         public bool UseDescriptionForTitle { get => false; set { } }
+    }
+
+    extension(Task task)
+    {
+        public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    }
+
+    extension(Path)
+    {
+        /// <summary>A drive letter with a separator after it, or a UNC/device path (two separators).</summary>
+        public static bool IsPathFullyQualified(string path) =>
+            path.Length >= 3 && path[1] == ':' && char.IsLetter(path[0]) && (path[2] == '\\' || path[2] == '/')
+            || path.Length >= 2 && (path[0] == '\\' || path[0] == '/') && (path[1] == '\\' || path[1] == '/')
+            || Path.DirectorySeparatorChar == '/' && path.StartsWith("/");
+    }
+
+    extension(GC)
+    {
+        /// <summary>The installed memory, which is what the GC sees as available outside a container.</summary>
+        public static GCMemoryInfo GetGCMemoryInfo() =>
+            new() { TotalAvailableMemoryBytes = (long)new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory };
+    }
+
+    extension(FolderBrowserDialog dialog)
+    {
+        /// <summary>net48 opens the dialog at SelectedPath.</summary>
+        public string InitialDirectory { get => dialog.SelectedPath; set => dialog.SelectedPath = value; }
     }
 }

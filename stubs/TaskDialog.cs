@@ -64,6 +64,8 @@ namespace System.Windows.Forms
 
     public sealed class TaskDialogFootnote
     {
+        public TaskDialogFootnote() { }
+        public TaskDialogFootnote(string? text) { Text = text; }
         public string? Text { get; set; }
         public TaskDialogIcon? Icon { get; set; }
     }

@@ -58,7 +58,7 @@ namespace CreateBudgieBackupFile
         public static DriveInfo GetPrimaryDriveWithMostFreeSpace()
         {
             var usb = GetUsbDriveLetters();
-            string systemRoot = Path.GetPathRoot(Environment.SystemDirectory);
+            string systemRoot = string.IsNullOrEmpty(Environment.SystemDirectory) ? null : Path.GetPathRoot(Environment.SystemDirectory);
 
             // Returns null when no ready, non-USB fixed drive exists.
             return DriveInfo.GetDrives()

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-using static CreateBudgieBackupFile.GlobalValues;
-using static CreateBudgieBackupFile.IconManager;
 
 namespace CreateBudgieBackupFile
 {
@@ -325,7 +323,7 @@ namespace CreateBudgieBackupFile
                     // afterwards would fail.
                     if (IsDisposed) return;
                     if (dest.Length > 0) { _sPrimaryFolder = dest; ApplyDestinationPaths(); }
-                    prog.End(0, dest.Length > 0 ? LoadStepState.Done : LoadStepState.Unavailable,
+                    prog.End(0, dest.Length > 0 ? LoadStepState.Done : LoadStepState.Warn,
                         dest.Length > 0 ? ((TextBox)textBoxlSaveBackupToPrimary).Text
                                         : "no suitable internal drive found - you'll need to choose a folder");
 
@@ -339,7 +337,7 @@ namespace CreateBudgieBackupFile
                     });
                     if (IsDisposed) return;
                     if (sec.Length > 0) { _sSecondaryFolder = sec; ApplyDestinationPaths(); }
-                    prog.End(1, sec.Length > 0 ? LoadStepState.Done : LoadStepState.Unavailable,
+                    prog.End(1, sec.Length > 0 ? LoadStepState.Done : LoadStepState.Warn,
                         sec.Length > 0 ? ((TextBox)textBoxlSaveBackupToSecondary).Text
                                        : "no external drive plugged in - the secondary copy is optional");
                     // With no secondary drive found, the optional copy is switched off so

@@ -1,5 +1,3 @@
-using BackupSelectionToRtf;
-using BudgieCommon;
 using System.Windows.Forms.VisualStyles;
 
 namespace CreateBudgieBackupFile
@@ -77,8 +75,8 @@ namespace CreateBudgieBackupFile
                         labelSecondaryBackupSpaceStats.Enabled = false;
 
                         VerboseLog.Log("    - Footer Destination Icons", VerboseLog.LogLevel.High);
-                        pictureBoxPrimaryBackupLocation.Image = FooterDriveIcon(_sPrimaryFolder, isPrimary: true);
-                        pictureBoxPrimarySecondaryocation.Image = FooterDriveIcon(_sSecondaryFolder, isPrimary: false);
+                        pictureBoxPrimaryBackupLocation.Image = FooterDriveIcon(_sPrimaryFolder, bPrimary: true);
+                        pictureBoxPrimarySecondaryocation.Image = FooterDriveIcon(_sSecondaryFolder, bPrimary: false);
 
                         // This runs after both footer icons are set, so any secondary drive that
                         // is offered appears against the icons that are already current.

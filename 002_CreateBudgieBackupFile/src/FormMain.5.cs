@@ -25,7 +25,7 @@ namespace CreateBudgieBackupFile
                 // background work stopped above is not restarted here.
                 if (!bTimerDoneCanClose)
                 {
-                    VerboseLog.WriteEventLog("CreateBudgieBackupFile: Window close refused - the disclaimer countdown has not finished.",System.Diagnostics.EventLogEntryType.Information,event_id: 36);
+                    VerboseLog.WriteEventLog("CreateBudgieBackupFile: Window close refused - the disclaimer countdown has not finished.",System.Diagnostics.EventLogEntryType.Information,eventID: 36);
                     e.Cancel = true;
                     return;
                 }
@@ -34,7 +34,7 @@ namespace CreateBudgieBackupFile
                     //
                     // Tell them they have chosen not to agree and the program will exit.
                     //
-                    VerboseLog.WriteEventLog("CreateBudgieBackupFile: User closed the window without accepting the disclaimer - application exiting.",System.Diagnostics.EventLogEntryType.Information,event_id: 37);
+                    VerboseLog.WriteEventLog("CreateBudgieBackupFile: User closed the window without accepting the disclaimer - application exiting.",System.Diagnostics.EventLogEntryType.Information,eventID: 37);
                     // The close is not cancelled after this message, so the form goes on to close
                     // once it is dismissed.
                     DialogLog.Show(
@@ -958,7 +958,7 @@ namespace CreateBudgieBackupFile
                             "CreateBudgieBackupFile: S.M.A.R.T. drive-health sweep failed - rows will show "
                             + "no health verdict (WMI error)." + Environment.NewLine + Environment.NewLine
                             + "Trace: " + Environment.NewLine + ex.Message,
-                            System.Diagnostics.EventLogEntryType.Warning, event_id: 55);
+                            System.Diagnostics.EventLogEntryType.Warning, eventID: 55);
                         prog.End(LoadStep.Smart, LoadStepState.Warn, "no drive health available (WMI error)");
                     }
 
@@ -989,7 +989,7 @@ namespace CreateBudgieBackupFile
                     await prog.PumpAsync();
                     VerboseLog.WriteEventLog(
                         "CreateBudgieBackupFile: Backup object discovery finished - " + listViewBackupObjects.Items.Count + " row(s) found (folder sizing continues in the background).",
-                        System.Diagnostics.EventLogEntryType.Information, event_id: 56);
+                        System.Diagnostics.EventLogEntryType.Information, eventID: 56);
                     prog.End(LoadStep.Discover, LoadStepState.Done,
                         listViewBackupObjects.Items.Count + " row(s) - folder sizes are still being "
                         + "measured and will fill in behind this window");

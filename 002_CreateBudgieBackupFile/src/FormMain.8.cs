@@ -1,6 +1,4 @@
 #nullable disable
-using Budgie.CardFileUSB_SDAddIn;
-using Budgie.Core;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -13,6 +11,7 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Windows.Forms;
 using System.Windows.Forms.Layout;
 using System.Windows.Forms.VisualStyles;
@@ -229,9 +228,9 @@ namespace CreateBudgieBackupFile
         {
             WizardPanel.Disclaimer,
             WizardPanel.BackupTargets,
-            WizardPanel.BackupSelection,
+            WizardPanel.SimpleBackupSelection,
             WizardPanel.BackupSelectionDetailed,
-            WizardPanel.Export
+            WizardPanel.SaveBudgieBackupFile
         };
         private static readonly Color SizeScanningColor = Color.FromArgb(198, 40, 40);
         private static readonly Color SizeDoneColor = Color.FromArgb(31, 138, 91);
@@ -385,12 +384,12 @@ namespace CreateBudgieBackupFile
         }
         internal class StepStats
         {
-            public string Path { get; set; }
-            public long DirCount { get; set; }
-            public long FileCount { get; set; }
-            public long SizeMB { get; set; }
-            public bool Partial { get; set; }
-            public long SizeBytes { get; set; }
+            [JsonPropertyName("path")] public string Path { get; set; }
+            [JsonPropertyName("dirs")] public long DirCount { get; set; }
+            [JsonPropertyName("files")] public long FileCount { get; set; }
+            [JsonPropertyName("sizeMb")] public long SizeMB { get; set; }
+            [JsonPropertyName("partial")] public bool Partial { get; set; }
+            [JsonPropertyName("bytes")] public long SizeBytes { get; set; }
             /// <summary>
             /// Derived from the two stored fields, so it is left out of the saved JSON.
             /// </summary>
@@ -409,7 +408,7 @@ namespace CreateBudgieBackupFile
                     return SizeBytes;
                 }
             }
-            public List<BackupExclusion> Exclusions { get; set; } = new List<BackupExclusion>();
+            [JsonPropertyName("exclusions")] public List<BackupExclusion> Exclusions { get; set; } = new List<BackupExclusion>();
         }
         internal class BudgieBackupStep
         {
@@ -527,6 +526,11 @@ namespace CreateBudgieBackupFile
                 Path = path;
             }
         }
+        /// <summary>Step numbers of the Advanced page's loading display.</summary>
+        private static class LoadStep
+        {
+            public const int Smart = 0, Discover = 1;
+        }
         internal enum ScanState
         {
             NotApplicable,
@@ -540,9 +544,9 @@ namespace CreateBudgieBackupFile
         {
             Disclaimer,
             BackupTargets,
-            BackupSelection,
+            SimpleBackupSelection,
             BackupSelectionDetailed,
-            Export
+            SaveBudgieBackupFile
         }
     }
 }

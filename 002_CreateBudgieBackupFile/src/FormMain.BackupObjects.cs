@@ -647,7 +647,7 @@ namespace CreateBudgieBackupFile
                 Tint = System.Drawing.Color.FromArgb(42, 111, 219),
                 path = path,
                 IsFolder = bIsFolder,
-                State = bIsFolder ? ScanState.Waiting : ScanState.NotApplicable,
+                State = bIsFolder ? ScanState.Pending : ScanState.NotApplicable,
                 DriveKind = bIsFolder ? DriveMediaInfo.GetDriveMediaKind(path) : "",
                 Icon = bIsFolder ? IconForPath(path) : null,
                 // Health of the drive the folder sits on.

@@ -785,7 +785,6 @@ public partial class FormMain : System.Windows.Forms.Form
         buttonSearch.Text = "&Search";
         toolTip.SetToolTip(buttonSearch, "Run the search using the text entered.");
         buttonSearch.UseVisualStyleBackColor = true;
-        buttonSearch.Click += buttonSearch_Click;
 
         labelSearchBackup.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right;
         labelSearchBackup.AutoSize = true;

@@ -532,7 +532,7 @@ namespace CreateBudgieBackupFile
         }
 
         /// <summary>Writes a message to the Windows event log and a copy to the event-logs file.</summary>
-        public static bool WriteEventLog(string message, EventLogEntryType type = EventLogEntryType.Information, int eventId = 0)
+        public static bool WriteEventLog(string message, EventLogEntryType type = EventLogEntryType.Information, int eventID = 0)
         {
             // Re-entry on the same thread returns false rather than recursing.
             if (_inEventLog) return false;
@@ -549,7 +549,7 @@ namespace CreateBudgieBackupFile
 
                 try
                 {
-                    EventLog.WriteEntry(EventLogSourceName, message, type, eventId);
+                    EventLog.WriteEntry(EventLogSourceName, message, type, eventID);
 
                     written = true;
                 }
@@ -565,7 +565,7 @@ namespace CreateBudgieBackupFile
 
                 // The file copy is written whether or not the Windows write worked, and the header
                 // records which.
-                WriteEventLogFile(message, type, eventId, written, failure);
+                WriteEventLogFile(message, type, eventID, written, failure);
 
                 return written;
             }
