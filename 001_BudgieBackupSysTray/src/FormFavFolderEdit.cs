@@ -36,9 +36,7 @@ sealed class FormFavFolderEdit : Form
         MaximizeBox     = false;
         MinimizeBox     = false;
         ShowInTaskbar   = false;
-        AutoScaleDimensions = new SizeF(7F, 15F);
-        AutoScaleMode       = AutoScaleMode.Font;
-        Font                = SystemFonts.MessageBoxFont ?? SystemFonts.DefaultFont;
+        Font            = SystemFonts.MessageBoxFont ?? SystemFonts.DefaultFont;
         if (icon != null)
         {
             try { Icon = (Icon)icon.Clone(); } catch { /* fall back to the default window icon */ }
