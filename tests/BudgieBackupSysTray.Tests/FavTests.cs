@@ -7,9 +7,11 @@ using BudgieBackupSysTray;
 using Microsoft.Win32;
 using Xunit;
 
+// The windows' tests share Application.OpenForms and RegistryRoot's one override, so no two run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 // The favourites windows as the tray opens them, with the store in a throwaway registry subtree
 // and every dialog answered from the test.
-[Collection("Registry")]
 public sealed class FavTests : IDisposable
 {
     private readonly string _regPath = @"Software\BudgieBackupTests\" + Guid.NewGuid().ToString("N");
@@ -101,7 +103,7 @@ public sealed class FavTests : IDisposable
         var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
         {
-            foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f != owner && f.Visible).ToList())
+            foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f != owner && f.Visible && f.Modal).ToList())
             {
                 if (open is FormFavFolderEdit edit && fill != null) fill(edit);
                 else _answered.Add(string.Join(" ", Texts(open)));
