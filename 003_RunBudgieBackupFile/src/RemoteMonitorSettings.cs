@@ -25,7 +25,7 @@ internal static class RemoteMonitorSettings
     {
         try
         {
-            using var k = Registry.CurrentUser.OpenSubKey(RegKey);
+            using var k = RegistryRoot.HKCU.OpenSubKey(RegKey);
             return k?.GetValue(DisabledValue) is int v && v != 0;
         }
         catch { return false; }
@@ -35,7 +35,7 @@ internal static class RemoteMonitorSettings
     {
         try
         {
-            using var k = Registry.CurrentUser.CreateSubKey(RegKey);
+            using var k = RegistryRoot.HKCU.CreateSubKey(RegKey);
             k?.SetValue(DisabledValue, disabled ? 1 : 0, RegistryValueKind.DWord);
         }
         catch { }
@@ -45,7 +45,7 @@ internal static class RemoteMonitorSettings
     {
         try
         {
-            using var k = Registry.CurrentUser.CreateSubKey(RegCurKey);
+            using var k = RegistryRoot.HKCU.CreateSubKey(RegCurKey);
             if (k == null) return;
             k.SetValue("Active", 1, RegistryValueKind.DWord);
             k.SetValue("Url", url ?? "", RegistryValueKind.String);
@@ -64,7 +64,7 @@ internal static class RemoteMonitorSettings
         if (snapshot == null) return;
         try
         {
-            using var k = Registry.CurrentUser.CreateSubKey(RegCurKey);
+            using var k = RegistryRoot.HKCU.CreateSubKey(RegCurKey);
             if (k == null) return;
             k.SetValue("State", snapshot.State ?? "", RegistryValueKind.String);
             k.SetValue("PercentComplete", snapshot.PercentComplete, RegistryValueKind.DWord);
@@ -82,7 +82,7 @@ internal static class RemoteMonitorSettings
     {
         try
         {
-            using var k = Registry.CurrentUser.CreateSubKey(RegCurKey);
+            using var k = RegistryRoot.HKCU.CreateSubKey(RegCurKey);
             if (k == null) return;
             k.SetValue("Active", 0, RegistryValueKind.DWord);
             k.SetValue("Url", "", RegistryValueKind.String);

@@ -1,12 +1,24 @@
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using BudgieBackupSysTray;
 using Microsoft.Win32;
 using RunBudgieBackupFile;
 using Xunit;
 
-public class RemoteMonitorTests
+public class RemoteMonitorTests : IDisposable
 {
+    // The session settings go to a throw-away key instead of the user's own.
+    private readonly string _testKey = @"Software\BudgieBackupTests\" + Guid.NewGuid().ToString("N");
+
+    public RemoteMonitorTests() => RegistryRoot.SetOverrideForTests(Registry.CurrentUser.CreateSubKey(_testKey));
+
+    public void Dispose()
+    {
+        RegistryRoot.SetOverrideForTests(null!);
+        Registry.CurrentUser.DeleteSubKeyTree(_testKey, throwOnMissingSubKey: false);
+    }
+
     internal static (int Status, string Head, string Body) Http(int port, string method, string path, string body = "", string cookie = "")
     {
         using var client = new TcpClient("127.0.0.1", port);
@@ -82,7 +94,7 @@ public class RemoteMonitorTests
             server.Stop("Complete");
         }
 
-        using var session = Registry.CurrentUser.OpenSubKey(@"Software\Braroren.com\Budgie Backup\RemoteMonitor\CurrentSession");
+        using var session = RegistryRoot.HKCU.OpenSubKey(@"Software\Braroren.com\Budgie Backup\RemoteMonitor\CurrentSession");
         Assert.Equal(0, session!.GetValue("Active"));
         Assert.Equal("", session.GetValue("Password"));
         Assert.Equal("Complete", session.GetValue("State"));
