@@ -77,10 +77,10 @@ internal sealed class TrayApplicationContext : ApplicationContext
         var help = Sub(_menu.Items, "&Help");
         _statusItem = Add(help.DropDownItems, "Server status", () => ProcessLauncher.OpenUrl(AppConstants.StatusPageUrl));
         Add(help.DropDownItems, "&Check server status now", () => ServerStatus.RequestCheck("user asked from the Help menu"));
-        _autoCheckItem = Add(help.DropDownItems, "&Auto-check server status", () => ServerStatus.SetAutoCheckEnabled(!_autoCheckItem.Checked));
+        _autoCheckItem = Add(help.DropDownItems, "&Auto-check server status", () => ServerStatus.SetAutoCheckEnabled(!ServerStatus.IsAutoCheckEnabled()));
 
         _menu.Items.Add(new ToolStripSeparator());
-        _startWithWindowsItem = Add(_menu.Items, "Start with &Windows", () => AppPaths.SetRunAtStartup(!_startWithWindowsItem.Checked));
+        _startWithWindowsItem = Add(_menu.Items, "Start with &Windows", () => AppPaths.SetRunAtStartup(!AppPaths.IsRunAtStartupEnabled()));
         Add(_menu.Items, "Re&gistry repair", RepairRegistry);
         Add(_menu.Items, "C&lear all log folders...", ClearLogFolders);
         Add(_menu.Items, "&Stats and badges", () => Message(BackupStatsReader.Read().FullReport(), MessageBoxIcon.Information));
@@ -215,7 +215,6 @@ internal sealed class TrayApplicationContext : ApplicationContext
         {
             ServerStatus.Changed -= OnServerStatusChanged;
             ServerStatus.Stop();
-            _showWindow.DestroyHandle();
             TrayIcon.Dispose();
             _menu.Dispose();
         }
@@ -232,7 +231,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         {
             _show = show;
             _message = NativeMethods.RegisterWindowMessage("BudgieBackupSysTray.ShowExistingInstance");
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = AppConstants.TrayAppName });
         }
 
         protected override void WndProc(ref Message m)
