@@ -5,8 +5,6 @@
 #include <stddef.h>
 #include <errno.h>
 
-#define E_FILE_NOT_FOUND ((int32_t)0x80070002)
-
 intptr_t SHGetFileInfo(const void *path, uint32_t attrs, void *info, uint32_t cb, uint32_t flags) { errno = 2; return 0; }
 intptr_t SHGetFileInfoW(const void *path, uint32_t attrs, void *info, uint32_t cb, uint32_t flags) { errno = 2; return 0; }
 intptr_t SHGetFileInfoA(const void *path, uint32_t attrs, void *info, uint32_t cb, uint32_t flags) { errno = 2; return 0; }
@@ -15,8 +13,10 @@ uint32_t ExtractIconEx(const void *file, int32_t index, void **large, void **sma
 uint32_t ExtractIconExW(const void *file, int32_t index, void **large, void **small, uint32_t n) { return 0; }
 uint32_t ExtractIconExA(const void *file, int32_t index, void **large, void **small, uint32_t n) { return 0; }
 
-int32_t SHGetKnownFolderPath(const void *rfid, uint32_t flags, void *token, void **path)
+/* No known folder. Mono ignores PreserveSig = false on a DllImport, so a caller declared that way
+   (string return, no out slot) reads the return value as the path: NULL, an empty answer, serves it;
+   a caller declared with an HRESULT and an out pointer finds no path in its slot and falls back. */
+intptr_t SHGetKnownFolderPath(const void *rfid, uint32_t flags, void *token, void **path)
 {
-    if (path) *path = NULL;
-    return E_FILE_NOT_FOUND;
+    return 0;
 }
