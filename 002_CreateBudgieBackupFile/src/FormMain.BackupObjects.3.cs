@@ -12,6 +12,7 @@ namespace CreateBudgieBackupFile
     public partial class FormMain
     {
         private const int ObjCheckWidth = 30;
+        private ContextMenuStrip _favPickerMenu;
 
         /// <summary>Tick box, icon (or letter tile), name and sub-line, then the size, drive kind and health on the right.</summary>
         private void PaintObjectRow(Graphics g, ListViewItem item, Rectangle r)
@@ -116,7 +117,8 @@ namespace CreateBudgieBackupFile
                         d.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
-                var menu = new ContextMenuStrip();
+                _favPickerMenu?.Dispose();
+                var menu = _favPickerMenu = new ContextMenuStrip();
                 foreach (FavFolder fav in favourites)
                 {
                     string path = fav.Path;
@@ -124,7 +126,6 @@ namespace CreateBudgieBackupFile
                     entry.Enabled = files ? File.Exists(path) : Directory.Exists(path);
                     entry.Click += (_, _) => AddPickedLocation(path, files);
                 }
-                menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
                 menu.Show(listViewBackupObjects, e.Location);
                 return;
             }
