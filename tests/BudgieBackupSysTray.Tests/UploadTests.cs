@@ -10,8 +10,6 @@ using BudgieBackupSysTray.PhoneUpload;
 using Microsoft.Win32;
 using Xunit;
 
-// RegistryRoot's test override and Application.OpenForms are process-wide: one test class at a time.
-
 public class UploadTests
 {
     private const string SessionKey = @"Software\Braroren.com\Budgie Backup\SyncPhone\CurrentSession";
