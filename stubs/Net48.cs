@@ -61,6 +61,12 @@ internal static class Net48Gaps
         public bool UseDescriptionForTitle { get => false; set { } }
     }
 
+    extension(System.IO.Compression.CompressionLevel)
+    {
+        /// <summary>net48's strongest level is Optimal.</summary>
+        public static System.IO.Compression.CompressionLevel SmallestSize => System.IO.Compression.CompressionLevel.Optimal;
+    }
+
     extension(Task task)
     {
         public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
