@@ -1,3 +1,4 @@
+extern alias run;
 using System.Text.Json;
 using CreateBudgieBackupFile;
 using Xunit;
@@ -116,6 +117,13 @@ public class WizardTests
         var global = root.GetProperty("Exclusions").EnumerateArray().Select(e => e.GetProperty("Value").GetString()).ToList();
         Assert.Equal(BackupExclusionDefaults.CreateDefaults().Select(e => e.Value).Append(Path.Combine(music, "cache")), global);
         Assert.False(root.GetProperty("Exclusions")[0].TryGetProperty("KindEnum", out _));
+
+        // RunBudgieBackupFile reads the same steps, figures and exclusions back.
+        var loaded = run::RunBudgieBackupFile.BudgieBackupDocument.Load(file);
+        Assert.Equal(root.GetProperty("Steps").GetArrayLength(), loaded.Steps.Count);
+        var docsInfo = loaded.Steps.Where(s => s.IsCopyStep).Select(s => s.GetCopyInfo()).Single(c => c.Path == docs);
+        Assert.Equal((2L, 5000L, "f0.txt"), (docsInfo.FileCount, docsInfo.SizeBytes, docsInfo.Exclusions.Single().Value));
+        Assert.Equal(global, loaded.Exclusions.Select(e => e.Value));
     }
 
     [Fact]
