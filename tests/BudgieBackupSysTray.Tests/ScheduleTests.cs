@@ -4,15 +4,11 @@ using BudgieBackupSysTray;
 using Microsoft.Win32;
 using Xunit;
 
-[CollectionDefinition("Schedules", DisableParallelization = true)]
-public class SchedulesCollection { }
-
 /// <summary>
 /// The tray's schedule jobs end to end: the schedule window on a file as Create Budgie Backup File
 /// writes it, saved through the tray's Schedules menu into ScheduleStore and the schtasks stand-in.
 /// HKCU is a throw-away key (RegistryRoot's test seam) and stubs/bin is on the PATH.
 /// </summary>
-[Collection("Schedules")]
 public class ScheduleTests : IDisposable
 {
     private static readonly string Temp = Path.Combine(Path.GetTempPath(), "budgie-sched-tests-" + Guid.NewGuid().ToString("N"));
