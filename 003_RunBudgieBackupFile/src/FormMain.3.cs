@@ -130,7 +130,7 @@ namespace RunBudgieBackupFile
         // ------------------------------------------------------------------
         // Open: load, validate, show
         // ------------------------------------------------------------------
-        private void OpenBackupFile(string path)
+        internal void OpenBackupFile(string path)
         {
             if (_running)
             {
