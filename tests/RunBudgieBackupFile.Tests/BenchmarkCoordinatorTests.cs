@@ -8,7 +8,7 @@ public class BenchmarkCoordinatorTests
     private const string StoreKey = @"Software\Braroren.com\Budgie Backup\Benchmarks";
 
     [Fact]
-    public void MeasuresStoresAndCleansUpThenOffersTheSavedResult()
+    public void MeasuresStoresAndCleansUpThenOffersTheSavedResult() => UiThread.Run(() =>
     {
         string root = Path.Combine(Path.GetTempPath(), "bench-" + Guid.NewGuid().ToString("N"));
         string source = Path.Combine(root, "Source");
@@ -73,7 +73,7 @@ public class BenchmarkCoordinatorTests
             }
             Directory.Delete(root, true);
         }
-    }
+    });
 
     private static void Click(Form form, string text, List<string> seen)
     {

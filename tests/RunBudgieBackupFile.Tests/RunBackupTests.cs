@@ -111,7 +111,7 @@ public class RunBackupTests : IDisposable
     }
 
     /// <summary>FormMain as Program starts it, behind the startup check.</summary>
-    private static void WithForm(Action<FormMain, Answerer> test)
+    private static void WithForm(Action<FormMain, Answerer> test) => UiThread.Run(() =>
     {
         FormMain.SkipStartupCheckForTests = true;
         RemoteMonitorSettings.SetDisabled(true);
@@ -121,7 +121,7 @@ public class RunBackupTests : IDisposable
         Application.DoEvents();
         try { test(form, answerer); }
         finally { form.Close(); Application.DoEvents(); }
-    }
+    });
 
     private static void StartAndWait(FormMain form, Answerer answerer)
     {

@@ -94,7 +94,7 @@ public class UpdateCheckerTests
     private static Version Running => Assembly.GetEntryAssembly()!.GetName().Version;
 
     [Fact]
-    public void ANewerVersionIsOfferedAnEqualOneIsUpToDateAndADeadServerEndsInTheWarning()
+    public void ANewerVersionIsOfferedAnEqualOneIsUpToDateAndADeadServerEndsInTheWarning() => UiThread.Run(() =>
     {
         var current = Running;
         var newer = new Version(current.Major, current.Minor, current.Build, current.Revision + 1);
@@ -102,5 +102,5 @@ public class UpdateCheckerTests
         Assert.Equal(new[] { "Check for Updates", "Update Available" }, RunCheck(newer.ToString()));
         Assert.Equal(new[] { "Check for Updates", "No Update Needed" }, RunCheck(current.ToString()));
         Assert.Equal(new[] { "Check for Updates", "Update Check Failed" }, RunCheck(null));
-    }
+    });
 }
