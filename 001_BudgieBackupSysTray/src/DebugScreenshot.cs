@@ -14,7 +14,7 @@ namespace BudgieBackupSysTray;
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal static class DebugScreenshot
 {
-    private const string AppName = "BudgieBackupSysTray";
+    private static readonly string AppName = typeof( DebugScreenshot ).Assembly.GetName().Name;
 
     /// <summary>
     /// Shared by both screenshot methods and updated through Interlocked, so two captures finishing
@@ -186,7 +186,7 @@ internal static class DebugScreenshot
                 // The path is made safe only at save time, so the logged path can differ from the
                 // file actually written.
                 using ( bmp )
-                    bmp.Save( MakeSafeFilePath( filePath ), ImageFormat.Png );
+                    bmp.Save( Path.Combine( debugFolder, MakeSafeFilePath( Path.GetFileName( filePath ) ) ), ImageFormat.Png );
 
                 VerboseLog.Log( "  - Saved: " + filePath, VerboseLog.LogLevel.High );
             } );
@@ -239,7 +239,7 @@ internal static class DebugScreenshot
             await Task.Run( () =>
             {
                 using ( bmp )
-                    bmp.Save( MakeSafeFilePath( filePath ), ImageFormat.Png );
+                    bmp.Save( Path.Combine( debugFolder, MakeSafeFilePath( Path.GetFileName( filePath ) ) ), ImageFormat.Png );
 
                 VerboseLog.Log( "  - Saved: " + filePath, VerboseLog.LogLevel.High );
             } );

@@ -163,7 +163,7 @@ namespace CreateBudgieBackupFile
             {
                 // The path is filtered again at save time, so the file written can differ from the
                 // one checked or deleted above.
-                using (bmp) bmp.Save(MakeSafeFilePath(filePath), ImageFormat.Png);
+                using (bmp) bmp.Save(Path.Combine(screenshotFolder, MakeSafeFilePath(Path.GetFileName(filePath))), ImageFormat.Png);
                 VerboseLog.Log("  - Saved: " + filePath.ToString(), VerboseLog.LogLevel.High);
             });
         }
@@ -211,7 +211,7 @@ namespace CreateBudgieBackupFile
 
             await Task.Run(() =>
             {
-                using (bmp) bmp.Save(MakeSafeFilePath(filePath), ImageFormat.Png);
+                using (bmp) bmp.Save(Path.Combine(screenshotFolder, MakeSafeFilePath(Path.GetFileName(filePath))), ImageFormat.Png);
                 VerboseLog.Log("  - Saved: " + filePath.ToString(), VerboseLog.LogLevel.High);
             });
         }
