@@ -102,6 +102,11 @@ namespace RunBudgieBackupFile
                 DebugVerboseLog($"Backup file passed on the command line: {backupFileArg}");
                 OpenBackupFile(backupFileArg);
             }
+            else
+            {
+                // Started by hand rather than with a file (as a schedule does): the check asks first.
+                _ = UpdateChecker.CheckForUpdate(this);
+            }
         }
 
         private void StartupCheck()

@@ -145,6 +145,8 @@ public class RunBackupTests : IDisposable
         string missing = BackupFile("missing", dest, new[] { Source("docs2", 2, 10), Path.Combine(_root, "gone") });
         WithForm((form, answerer) =>
         {
+            // Started without a file on the command line, the window first offers the update check.
+            Assert.StartsWith("Check for Updates", answerer.Seen[0]);
             form.OpenBackupFile(good);
             var list = Ctl<ListView>(form, "lvSteps");
             Assert.Equal(4, list.Items.Count);
