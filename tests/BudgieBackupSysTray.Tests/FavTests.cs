@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using BudgieBackupSysTray;
 using Microsoft.Win32;
 using Xunit;
+using static Ui;
 
 // The windows' tests share Application.OpenForms and RegistryRoot's one override, so no two run at once.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -116,32 +117,5 @@ public sealed class FavTests : IDisposable
         return timer;
     }
 
-    private static IEnumerable<string> Texts(Control c) => new[] { c.Text }.Concat(c.Controls.Cast<Control>().SelectMany(Texts));
-
     private static void Click(Form form, string text) => Find<Button>(form, b => b.Text == text).PerformClick();
-
-    private static void Pump(Func<bool> done)
-    {
-        var until = DateTime.UtcNow.AddSeconds(20);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < until, "timed out");
-            Application.DoEvents();
-            System.Threading.Thread.Sleep(10);
-        }
-    }
-
-    private static T Find<T>(Control root, Func<T, bool> match) where T : Control
-        => FindOrNull(root, match) ?? throw new InvalidOperationException("no " + typeof(T).Name);
-
-    private static T? FindOrNull<T>(Control root, Func<T, bool> match) where T : Control
-    {
-        foreach (Control c in root.Controls)
-        {
-            if (c is T t && match(t)) return t;
-            var inner = FindOrNull(c, match);
-            if (inner != null) return inner;
-        }
-        return null;
-    }
 }

@@ -10,6 +10,7 @@ using BudgieBackupSysTray;
 using Microsoft.Win32;
 using RunBudgieBackupFile;
 using Xunit;
+using static Ui;
 
 // The tray as Program starts it: the context built with the registry in a throwaway subtree, its
 // menu items clicked and every dialog answered from the test. The status check only ever reaches
@@ -290,28 +291,5 @@ public sealed class TrayTests : IDisposable
         };
         timer.Start();
         return timer;
-    }
-
-    private static IEnumerable<string> Texts(Control c) => new[] { c.Text }.Concat(c.Controls.Cast<Control>().SelectMany(Texts));
-
-    private static void Pump(Func<bool> done)
-    {
-        var until = DateTime.UtcNow.AddSeconds(20);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < until, "timed out");
-            Application.DoEvents();
-            System.Threading.Thread.Sleep(10);
-        }
-    }
-
-    private static T Find<T>(Control root, Func<T, bool> match) where T : Control
-    {
-        foreach (Control c in root.Controls)
-        {
-            if (c is T t && match(t)) return t;
-            try { return Find(c, match); } catch (InvalidOperationException) { }
-        }
-        throw new InvalidOperationException("no " + typeof(T).Name);
     }
 }
