@@ -100,7 +100,7 @@ public static class BenchmarkCoordinator
             {
                 if (!AskToRun(owner, needed, known, out bool skip))
                 {
-                    return BenchmarkOutcome.Skipped;
+                    return BenchmarkOutcome.BackupCancelled;
                 }
 
                 if (skip)

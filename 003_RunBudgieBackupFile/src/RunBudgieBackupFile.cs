@@ -125,6 +125,8 @@ public enum BenchmarkOutcome
     Skipped,
     /// <summary>A step could not run.</summary>
     Failed,
+    /// <summary>The user cancelled the backup itself at the benchmark question.</summary>
+    BackupCancelled,
 }
 
 /// <summary>Phase of a benchmark job.

@@ -70,6 +70,7 @@ public class RunBackupTests : IDisposable
         private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 150 };
         public readonly List<string> Seen = new List<string>();
         public Func<Form, bool>? Hold;
+        public string[] Picks = { "No", "Use the saved results and start the backup", "OK", "Close" };
 
         public Answerer()
         {
@@ -81,7 +82,7 @@ public class RunBackupTests : IDisposable
                     var controls = All(f).ToList();
                     Seen.Add(f.Text + "\n" + string.Join("\n", controls.Where(c => c is Label).Select(c => c.Text)));
                     var buttons = controls.OfType<Button>().ToList();
-                    var pick = new[] { "No", "Use the saved results and start the backup", "OK", "Close" }
+                    var pick = Picks
                         .Select(t => buttons.FirstOrDefault(b => b.Text.Replace("&", "") == t)).FirstOrDefault(b => b != null)
                         ?? buttons.FirstOrDefault();
                     pick?.PerformClick();
@@ -256,5 +257,39 @@ public class RunBackupTests : IDisposable
         var left = Directory.GetFiles(copied, "*", SearchOption.AllDirectories);
         Assert.InRange(left.Length, 1, 399);
         Assert.All(left, f => Assert.Equal(256 * 1024, new FileInfo(f).Length));
+    }
+
+    [Fact]
+    public void CancelAtTheBenchmarkQuestionStartsNothing_YesMeasuresStoresCleansUpAndBacksUp_ThenTheSavedResultIsOffered()
+    {
+        string dest = Dir("dest");
+        string file = BackupFile("bench", dest, new[] { Source("docs", 2, 100) });
+        string key = BenchmarkStore.VolumeKeyFor(dest);
+        Registry.CurrentUser.CreateSubKey(@"Software\Braroren.com\Budgie Backup\Benchmarks")!.DeleteValue(key, false);
+        WithForm((form, answerer) =>
+        {
+            form.OpenBackupFile(file);
+            answerer.Hold = f => f is FormBenchmark;
+            answerer.Picks = new[] { "Cancel" };
+            Ctl<Button>(form, "btnStart").PerformClick();
+            Assert.StartsWith("Benchmark drives before backing up", answerer.Seen.Last());
+            Assert.False(Directory.Exists(Path.Combine(dest, "TestBackup")));
+            Assert.True(Ctl<Button>(form, "btnStart").Enabled);
+
+            answerer.Picks = new[] { "Yes", "OK", "Close" };
+            StartAndWait(form, answerer);
+            Assert.Contains(answerer.Seen, s => s.StartsWith("Drive benchmark results"));
+            Assert.Contains(answerer.Seen, s => s.StartsWith("Backup Success"));
+            BenchmarkRecord? record = BenchmarkStore.Load(key);
+            Assert.Contains(record!.Samples, s => s.DirectionKind == BenchmarkDirection.Write && s.MBps > 0);
+            Assert.Contains(record.Samples, s => s.DirectionKind == BenchmarkDirection.Read && s.MBps > 0);
+            Assert.Empty(Directory.GetDirectories(dest, DriveBenchmark.TestFolderPrefix + "*"));
+
+            answerer.Picks = new[] { "Use the saved results and start the backup", "Yes", "OK", "Close" };
+            int before = answerer.Seen.Count;
+            StartAndWait(form, answerer);
+            Assert.Contains(answerer.Seen.Skip(before), s => s.StartsWith("Drive benchmark\n"));
+            Assert.DoesNotContain(answerer.Seen.Skip(before), s => s.StartsWith("Benchmark drives before backing up"));
+        });
     }
 }
