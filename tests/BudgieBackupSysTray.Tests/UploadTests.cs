@@ -30,17 +30,6 @@ public class UploadTests
         return (int.Parse(text.Substring(9, 3)), text.Substring(0, split), text.Substring(split + 4));
     }
 
-    private static void PumpUntil(Func<bool> done)
-    {
-        var until = DateTime.UtcNow.AddSeconds(20);
-        while (!done() && DateTime.UtcNow < until)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-        Assert.True(done());
-    }
-
     [Fact]
     public void PhoneSignsInWithThePinAndUploadsIntoTheChosenFolderOnce()
     {
@@ -59,7 +48,7 @@ public class UploadTests
             var startStop = form.Controls.OfType<Button>().Single(b => b.Text == "Start Receiving iPhone Files");
             startStop.PerformClick();
 
-            PumpUntil(() => startStop.Text == "Stop Receiving");
+            Ui.Pump(() => startStop.Text == "Stop Receiving");
             using var published = RegistryRoot.HKCU.OpenSubKey(SessionKey)!;
             Assert.Equal(1, published.GetValue("Active"));
             int port = (int)published.GetValue("Port")!;

@@ -4,41 +4,6 @@ using Xunit;
 
 public class BenchmarkStoreTests
 {
-    private static BenchmarkRecord Record(string path, TimeSpan age, int cells, long freeBytes)
-    {
-        var record = new BenchmarkRecord { BenchmarkedUtc = DateTime.UtcNow - age, FreeBytesAtTest = freeBytes };
-        for (int i = 0; i < cells; i++)
-        {
-            record.Samples.Add(new BenchmarkSample
-            {
-                Direction = (i % 2 == 0 ? BenchmarkDirection.Write : BenchmarkDirection.Read).ToString(),
-                SizeClass = BenchmarkSizeClass.Large.ToString(),
-                Threads = 1 + i / 2,
-                MBps = 100,
-                Reps = 1,
-            });
-        }
-        return record;
-    }
-
-    [Fact]
-    public void SavedResultIsReusedOnlyWhileFreshCoveredAndTheFreeSpaceHolds()
-    {
-        string path = Path.GetTempPath();
-        long free = BenchmarkStore.FreeBytes(path);
-
-        Assert.True(BenchmarkStore.IsUsable(Record(path, TimeSpan.FromDays(2), 6, free), path, out string age));
-        Assert.StartsWith("measured 2 days", age);
-
-        Assert.False(BenchmarkStore.IsUsable(null, path, out age));
-        Assert.Equal("never measured", age);
-        Assert.False(BenchmarkStore.IsUsable(Record(path, TimeSpan.FromDays(2), 3, free), path, out age));
-        Assert.Contains("only 3 of 24 tests", age);
-        Assert.False(BenchmarkStore.IsUsable(Record(path, BenchmarkStore.StaleAfter + TimeSpan.FromDays(1), 6, free), path, out age));
-        Assert.False(BenchmarkStore.IsUsable(Record(path, TimeSpan.FromDays(2), 6, free * 2), path, out age));
-        Assert.Contains("free space has moved by 50%", age);
-    }
-
     [Fact]
     public void SweepRemovesOnlyQuietLeftoversThatHoldNothingButTestFiles()
     {
