@@ -229,12 +229,14 @@ namespace CreateBudgieBackupFile
         }
 
         /// <summary>
-        /// Called whenever the user changes a tick on the Simple panel. Records that a selection
-        /// now exists, enables Next on the Simple panel and refreshes the backup-space summaries.
+        /// Called whenever a tick on the Simple panel changes. Records that the user has set the
+        /// boxes (unless the panel is setting its defaults), enables Next on the Simple panel and
+        /// refreshes the backup-space summaries.
         /// </summary>
         private void OnSimpleSelectionChanged()
         {
-            bUSER_HAS_SET_CHECKBOXES = true;
+            if (!bSETTING_DEFAULT_CHECKBOXES)
+                bUSER_HAS_SET_CHECKBOXES = true;
             if (iSELECTED_WIZARD_PANEL == (int)WizardPanel.SimpleBackupSelection)
                 buttonNext.Enabled = true;
 

@@ -287,7 +287,8 @@ namespace CreateBudgieBackupFile
 
             // The defaults here are set once more in the installed-app pass further down, which
             // also disables boxes for apps that are not installed; that later pass decides the
-            // final state.
+            // final state. The ticks set here and there are not the user's.
+            bSETTING_DEFAULT_CHECKBOXES = true;
             if (!bUSER_HAS_SET_CHECKBOXES)
             {
                 //
@@ -857,6 +858,7 @@ namespace CreateBudgieBackupFile
                     this.checkBoxCloudStorageDropBox.Enabled = false;
                 }
             }
+            bSETTING_DEFAULT_CHECKBOXES = false;
 
             //
             // Logging - These Are the Start Checkbox Settings, We Are Using Either The Default or User Override

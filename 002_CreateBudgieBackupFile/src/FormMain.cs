@@ -77,6 +77,7 @@ namespace CreateBudgieBackupFile
         private bool bTimerDoneCanClose;
         private BackupSelectionsWiz selUSER_BACKUP_SELECTIONS;
         private bool bUSER_HAS_SET_CHECKBOXES;
+        private bool bSETTING_DEFAULT_CHECKBOXES;
 
         private int _driveColWidth;
         private CancellationTokenSource _sizeCts;
