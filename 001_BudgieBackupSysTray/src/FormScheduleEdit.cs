@@ -383,7 +383,7 @@ namespace BudgieBackupSysTray
                 // default folder.
                 string start = _txtFile.Text.Length > 0
                     ? Path.GetDirectoryName(_txtFile.Text)
-                    : Path.GetDirectoryName(LastRecentBackupFile() ?? "");
+                    : Path.GetDirectoryName(LastRecentBackupFile());
                 if (!string.IsNullOrEmpty(start) && Directory.Exists(start))
                     dlg.InitialDirectory = start;
 
