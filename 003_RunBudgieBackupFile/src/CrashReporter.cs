@@ -20,6 +20,7 @@ namespace RunBudgieBackupFile
         /// </summary>
         private static int  _reporting;   // reentrancy guard - see Report()
         private static bool _installed;
+        private static readonly string AppName = typeof(CrashReporter).Assembly.GetName().Name;
 
         /// <summary>True while a bug-report window opened by the crash reporter is showing, so a
         /// second crash does not open another one over it.</summary>
@@ -58,7 +59,7 @@ namespace RunBudgieBackupFile
                     VerboseLog.Log("- UNOBSERVED TASK EXCEPTION (log only):" + Environment.NewLine + text, VerboseLog.LogLevel.Normal);
                     VerboseLog.Log(new string('=', 200), VerboseLog.LogLevel.Divider);
                     VerboseLog.WriteEventLog(
-                        "RunBudgieBackupFile: Unobserved task exception." + Environment.NewLine + Environment.NewLine + text,
+                        AppName + ": Unobserved task exception." + Environment.NewLine + Environment.NewLine + text,
                         EventLogEntryType.Warning,
                         333);
                 }
@@ -102,7 +103,7 @@ namespace RunBudgieBackupFile
                 try
                 {
                     VerboseLog.WriteEventLog(
-                        "RunBudgieBackupFile: Unhandled exception." + Environment.NewLine +
+                        AppName + ": Unhandled exception." + Environment.NewLine +
                         "Context: " + context + Environment.NewLine + Environment.NewLine + text,
                         EventLogEntryType.Error,
                         eventId);
@@ -141,7 +142,7 @@ namespace RunBudgieBackupFile
             {
                 // Last line of defence - the reporter itself must never be the thing that hangs an
                 // otherwise-dead process. Everything below this catch is best effort.
-                try { VerboseLog.WriteEventLog("RunBudgieBackupFile: CrashReporter FAILED while reporting an unhandled exception: " + reporterEx.GetType().Name + ": " + reporterEx.Message, EventLogEntryType.Error, 334); } catch { }
+                try { VerboseLog.WriteEventLog(AppName + ": CrashReporter FAILED while reporting an unhandled exception: " + reporterEx.GetType().Name + ": " + reporterEx.Message, EventLogEntryType.Error, 334); } catch { }
             }
             finally
             {
