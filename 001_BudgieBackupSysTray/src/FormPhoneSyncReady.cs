@@ -146,7 +146,6 @@ namespace BudgieBackupSysTray
                 Font = bodyFont,
                 ForeColor = TextDark,
                 AutoSize = false,
-                UseMnemonic = false,
                 Location = new Point(padX, labelHeading.Bottom + 4),
                 Size = new Size(width, 42),
             };
@@ -344,6 +343,11 @@ namespace BudgieBackupSysTray
                 _tick.Stop();
                 _tick.Dispose();
                 _qrBitmap?.Dispose();
+            }
+            // The fonts are freed after base.Dispose, which still lays the form out with them.
+            base.Dispose(disposing);
+            if (disposing)
+            {
                 // Fonts are shared between controls, so each one is disposed through exactly one
                 // owner. labelIntro's font is also used by the open-hint, explanation and caveat
                 // labels. labelScanHint's font is also used by the code hint and the OK button.
@@ -356,7 +360,6 @@ namespace BudgieBackupSysTray
                 textBoxPassword?.Font?.Dispose();
                 labelFootnote?.Font?.Dispose();
             }
-            base.Dispose(disposing);
         }
     }
 }

@@ -470,12 +470,16 @@ internal sealed class FormReceiveIPhonePhotos : Form
             try { _cts?.Dispose(); } catch { }
             _server = null;
             _cts = null;
+        }
+        // The fonts are freed after base.Dispose, which still lays the form out with them.
+        base.Dispose(disposing);
+        if (disposing)
+        {
             try { _fBody.Dispose(); } catch { }
             try { _fBold.Dispose(); } catch { }
             try { _fHeading.Dispose(); } catch { }
             try { _fLog.Dispose(); } catch { }
             try { _fFootnote.Dispose(); } catch { }
         }
-        base.Dispose(disposing);
     }
 }
