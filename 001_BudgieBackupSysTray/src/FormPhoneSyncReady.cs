@@ -129,6 +129,7 @@ namespace BudgieBackupSysTray
             labelHeading = new Label
             {
                 Text = "Send photos & videos from your iPhone to this PC",
+                UseMnemonic = false,
                 Font = headingFont,
                 ForeColor = TextDark,
                 AutoSize = false,

@@ -76,6 +76,7 @@ internal sealed class FormReceiveIPhonePhotos : Form
         var lblHeading = new Label
         {
             Text = "Receive iPhone photos & videos",
+            UseMnemonic = false,
             Font = _fHeading,
             AutoSize = false,
             Location = new Point(20, 16),
