@@ -96,7 +96,7 @@ internal sealed class RemoteMonitorServer : IDisposable
         var lan = FindLanIPv4(log)
                ?? throw new RemoteMonitorException("this computer has no network address a phone could reach (no Wi-Fi or wired connection).");
         server.Ip = lan.ToString();
-        server.Password = PinAuth.NewPin();
+        server.Password = NewPassword();
 
         try
         {
@@ -420,6 +420,12 @@ internal sealed class RemoteMonitorServer : IDisposable
         catch { return true; } // can't check - let Bind find out for real
     }
 
+    private static string NewPassword()
+        => RandomNumberGenerator.GetInt32(100_000, 1_000_000).ToString(CultureInfo.InvariantCulture);
+
+    private static string NewSessionToken()
+        => Convert.ToHexString(RandomNumberGenerator.GetBytes(MaxSessions));
+
     /// <summary>
     /// Whether the cookie on this request is one this server issued, still live.
     /// </summary>
@@ -438,7 +444,7 @@ internal sealed class RemoteMonitorServer : IDisposable
 
     private string OpenSession()
     {
-        var token = PinAuth.NewSessionToken();
+        var token = NewSessionToken();
         lock (_gate)
         {
             _sessions.Add(token);
@@ -620,7 +626,7 @@ internal sealed class RemoteMonitorServer : IDisposable
 
         var typed = ReadPasswordField(req);
         // An empty or missing field counts as a failed attempt and is added to the lockout count.
-        if (!PinAuth.Matches(typed, Password))
+        if (!FixedTimeMatches(typed, Password))
         {
             NoteFailure(remote);
             SendLoginPage(res, "That code is not right. Check the screen on the computer running the backup.");
@@ -660,6 +666,16 @@ internal sealed class RemoteMonitorServer : IDisposable
         }
         catch { }
         return "";
+    }
+
+    private static bool FixedTimeMatches(string typed, string actual)
+    {
+        if (string.IsNullOrEmpty(typed) || string.IsNullOrEmpty(actual)) return false;
+        var a = Encoding.UTF8.GetBytes(typed);
+        var b = Encoding.UTF8.GetBytes(actual);
+        // FixedTimeEquals returns false on unequal lengths anyway. The explicit length check only
+        // returns early, and that reveals nothing more than the length of a fixed six-digit code.
+        return a.Length == b.Length && CryptographicOperations.FixedTimeEquals(a, b);
     }
 
     /// <summary>Forgets the cookie presented by this request so a replayed copy
