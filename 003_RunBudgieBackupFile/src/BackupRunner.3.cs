@@ -176,7 +176,7 @@ namespace RunBudgieBackupFile
                         SetStepDetail($"Creating VSS snapshot of {vol}");
                         var swVss = Stopwatch.StartNew();
                         // Creating the snapshot can block for seconds, so it runs off the calling
-                        // thread. The snapshot is only recorded in _snapshots after CreateFor
+                        // thread. The snapshot is only recorded in _snapshots after VssSnapshot.Create
                         // returns, so a failed create leaves nothing to release.
                         var snap = await Task.Run(() => VssSnapshot.Create(vol), token);
                         _snapshots[vol] = snap;

@@ -22,7 +22,7 @@ namespace RunBudgieBackupFile
     /// </summary>
     public partial class FormMain
     {
-        /// <summary>Lets tests (and tries on a machine that fails the check) begin behind StartupCheck.</summary>
+        /// <summary>Lets tests begin behind StartupCheck.</summary>
         internal static bool SkipStartupCheckForTests;
 
         /// <summary>The runner writes its current-step line here (see BackupRunner.SetStepDetail).</summary>
