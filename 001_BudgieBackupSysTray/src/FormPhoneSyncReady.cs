@@ -129,6 +129,7 @@ namespace BudgieBackupSysTray
             labelHeading = new Label
             {
                 Text = "Send photos & videos from your iPhone to this PC",
+                UseMnemonic = false,
                 Font = headingFont,
                 ForeColor = TextDark,
                 AutoSize = false,
@@ -146,7 +147,6 @@ namespace BudgieBackupSysTray
                 Font = bodyFont,
                 ForeColor = TextDark,
                 AutoSize = false,
-                UseMnemonic = false,
                 Location = new Point(padX, labelHeading.Bottom + 4),
                 Size = new Size(width, 42),
             };
@@ -344,6 +344,11 @@ namespace BudgieBackupSysTray
                 _tick.Stop();
                 _tick.Dispose();
                 _qrBitmap?.Dispose();
+            }
+            // The fonts are freed after base.Dispose, which still lays the form out with them.
+            base.Dispose(disposing);
+            if (disposing)
+            {
                 // Fonts are shared between controls, so each one is disposed through exactly one
                 // owner. labelIntro's font is also used by the open-hint, explanation and caveat
                 // labels. labelScanHint's font is also used by the code hint and the OK button.
@@ -356,7 +361,6 @@ namespace BudgieBackupSysTray
                 textBoxPassword?.Font?.Dispose();
                 labelFootnote?.Font?.Dispose();
             }
-            base.Dispose(disposing);
         }
     }
 }
