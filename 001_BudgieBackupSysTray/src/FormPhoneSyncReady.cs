@@ -147,6 +147,7 @@ namespace BudgieBackupSysTray
                 Font = bodyFont,
                 ForeColor = TextDark,
                 AutoSize = false,
+                UseMnemonic = false,
                 Location = new Point(padX, labelHeading.Bottom + 4),
                 Size = new Size(width, 42),
             };
