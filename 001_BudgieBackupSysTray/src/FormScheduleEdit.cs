@@ -31,6 +31,7 @@ namespace BudgieBackupSysTray
         private BudgieBackupFileInfo _info = BudgieBackupFileInfo.Load("");
         private ReadinessReport _report = new ReadinessReport();
         private bool _checking;
+        private bool _recheckPending;
         /// <summary>
         /// Indexed by (int)DayOfWeek, so box 0 is Sunday. ApplyFrequencyVisibility and LoadExisting
         /// rely on box d holding day d in its Tag.
@@ -509,9 +510,9 @@ namespace BudgieBackupSysTray
 
         private void StartCheck()
         {
-            // Only one check runs at a time. A request made while one is running is ignored, not
-            // queued. _checking is cleared only in ShowReport.
-            if (_checking) return;
+            // Only one check runs at a time. A request made while one is running is queued and
+            // started when that one finishes. _checking is cleared only in ShowReport.
+            if (_checking) { _recheckPending = true; return; }
 
             // With no file the report is cleared and OK is disabled. The fix button is left as it
             // was.
@@ -563,6 +564,7 @@ namespace BudgieBackupSysTray
 
             _report = report;
             _checking = false;
+            if (_recheckPending) { _recheckPending = false; StartCheck(); return; }
             _btnRecheck.Enabled = true;
 
             _checks.BeginUpdate();

@@ -78,13 +78,18 @@ public class ScheduleTests : IDisposable
     {
         // No drive Q: on this PC.
         string file = WriteBackupFile("Offsite", @"Q:\Budgie Backups", unattended: true);
+        string good = WriteBackupFile("Local", Path.Combine(Temp, "dest"), unattended: true);
         var existing = new ScheduleEntry { FilePath = file, BackupName = "Offsite", TaskName = "Budgie Backup - Offsite" };
         List<string> rows = new();
         string verdict = "";
+        bool redropped = false;
 
         bool saved = Drive(() => ScheduleMenu.ShowEditor(existing), form =>
         {
             if (Field<Button>(form, "_btnRecheck").Enabled == false) return false;
+            // The Offsite file dropped again while the check of a good one is still running is
+            // checked in its turn: the good file's report must not enable OK.
+            if (!redropped) { Drop(form, good); Drop(form, file); redropped = true; return false; }
             verdict = Field<Label>(form, "_lblVerdict").Text;
             rows = Field<ListView>(form, "_checks").Items.Cast<ListViewItem>().Select(i => i.Text + " " + i.SubItems[2].Text).ToList();
             Assert.False(Field<Button>(form, "_btnOk").Enabled);
