@@ -82,7 +82,7 @@ internal sealed class ScheduleEntry
 
     /// <summary>HH:mm for a TimeSpan of under 24 hours.</summary>
     public static string FormatTime(TimeSpan t) =>
-        DateTime.Today.Add(t).ToString("HH:mm");
+        DateTime.Today.Add(t).ToString("HH:mm", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// The Days array is copied so edits to the clone don't change the original.

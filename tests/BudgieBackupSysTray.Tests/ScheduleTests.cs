@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
 using BudgieBackupSysTray;
@@ -198,6 +199,18 @@ public class ScheduleTests : IDisposable
             key.SetValue("Days", " Monday , friday,,nonsense ");
         }
         Assert.Equal(new[] { DayOfWeek.Monday, DayOfWeek.Friday }, Assert.Single(ScheduleStore.LoadAll()).Days);
+    }
+
+    [Fact]
+    public void TheTimeSavedUnderACultureWithADotTimeSeparatorReadsBack()
+    {
+        var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        culture.DateTimeFormat.TimeSeparator = ".";
+        var before = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = culture;
+        try { Assert.True(ScheduleStore.Save(new ScheduleEntry { FilePath = @"C:\x.budgiebackup", TaskName = "Budgie Backup - Evening", TimeOfDay = new TimeSpan(21, 30, 0) })); }
+        finally { CultureInfo.CurrentCulture = before; }
+        Assert.Equal(new TimeSpan(21, 30, 0), Assert.Single(ScheduleStore.LoadAll()).TimeOfDay);
     }
 
     // --- helpers -----------------------------------------------------------------------------
