@@ -915,8 +915,8 @@ namespace CreateBudgieBackupFile
                 ResumeSizingIfStopped();
                 return;
             }
-            // The flags are set before the sweep, so a failure or cancel part way through is not
-            // retried on the next visit unless the simple page changes again.
+            // The flags are set before the sweep, so a failure part way through is not retried on
+            // the next visit unless the simple page changes again; a cancel clears the built flag.
             _objectsListBuilt = true;
             _simpleSelectionsChanged = false;
 
@@ -970,11 +970,11 @@ namespace CreateBudgieBackupFile
                     {
                         return;
                     }
-                    // A cancel during the health read skips the discovery step; the flags above
-                    // remain set, so a later visit without simple-page changes does not rebuild
-                    // the rows.
+                    // A cancel during the health read skips the discovery step and clears the built
+                    // flag, so a later visit rebuilds the rows.
                     if (prog.Cancelled)
                     {
+                        _objectsListBuilt = false;
                         prog.SkipRemaining("cancelled");
                         return;
                     }
