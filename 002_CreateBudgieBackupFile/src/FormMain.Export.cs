@@ -490,6 +490,9 @@ namespace CreateBudgieBackupFile
             // The size label is also the source of the CHECK_FREE_SPACE figure and of ApproxSize
             // when saving, so it must be current before either runs.
             labelBackupSizeValue.Text = FormatBytes(bytes) + (partial ? " *" : "");
+            foreach (ListViewItem it in listViewBackup.Items)
+                if (it != null && it.SubItems.Count > 4 && it.SubItems[1].Text == StepCheckPrimaryFreeSpace)
+                    it.SubItems[4].Text = $"CHECK_FREE_SPACE #?1?, > {labelBackupSizeValue.Text}";
             labelBackupFilesValue.Text = files.ToString("#,##0");
             labelBackupDirectoriesValue.Text = dirs.ToString("#,##0");
             buttonCreateBudgieBackupFile.Enabled = ticked > 0;

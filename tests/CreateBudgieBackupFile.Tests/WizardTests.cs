@@ -113,6 +113,9 @@ public class WizardTests
         Assert.Equal(5000, docsStats.GetProperty("bytes").GetInt64());
         Assert.Equal("f0.txt", docsStats.GetProperty("exclusions")[0].GetProperty("Value").GetString());
         Assert.DoesNotMatch("^0", root.GetProperty("ApproxSize").GetString());
+        // The free-space check asks for the size of the steps it stands beside.
+        Assert.Equal("CHECK_FREE_SPACE #?1?, > " + root.GetProperty("ApproxSize").GetString(),
+            root.GetProperty("Steps").EnumerateArray().Single(s => s.GetProperty("TaskName").GetString() == "CheckBackupDestFreeSpace").GetProperty("Command").GetString());
         Assert.Equal("4", root.GetProperty("ApproxNumFiles").GetString());
         var global = root.GetProperty("Exclusions").EnumerateArray().Select(e => e.GetProperty("Value").GetString()).ToList();
         Assert.Equal(BackupExclusionDefaults.CreateDefaults().Select(e => e.Value).Append(Path.Combine(music, "cache")), global);
