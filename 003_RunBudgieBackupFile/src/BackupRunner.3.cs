@@ -239,7 +239,7 @@ namespace RunBudgieBackupFile
                 // left out). They are used to find roots nested inside another step's root.
                 var allRootsNorm = steps
                     .Where(s => s.IsCopyStep && !(s.TaskType == BackupTaskType.CopyFile && s.IsCopyRooted()))
-                    .Select(s => s.GetCopyInfo().Path.TrimEnd('\\')).Where(p => p.Length > 0).ToList();
+                    .Select(s => s.GetCopyInfo()?.Path?.TrimEnd('\\') ?? "").Where(p => p.Length > 0).ToList();
                 foreach (var scanStep in steps.Where(s => s.IsCopyStep))
                 {
                     var copyInfo = scanStep.GetCopyInfo();
