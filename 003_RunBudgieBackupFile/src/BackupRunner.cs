@@ -168,9 +168,9 @@ namespace RunBudgieBackupFile
 
             // Excluded files are counted in checkedFiles but are not counted as verified. For
             // example, 1,000 files with 3 missing, 2 size differences and 5 excluded give 990
-            // verified. When the zip cannot be opened, all counters are zero, so every file shows
-            // as verified even though none was checked.
-            long verified = totalFiles - missing - sizeBad - excluded;
+            // verified. When the zip cannot be opened, no file is checked, so none shows as
+            // verified.
+            long verified = checkedFiles - missing - sizeBad - excluded;
             b.AppendLine($"   {totalFiles:#,##0} source files checked - {verified:#,##0} verified ✓, {missing:#,##0} missing, {sizeBad:#,##0} size differences"
                 + (excluded > 0 ? $", {excluded:#,##0} excluded during copy (unreadable - not validated)." : "."));
 
