@@ -199,7 +199,8 @@ namespace RunBudgieBackupFile
             {
                 // Kept rather than rethrown, because an exception escaping an async void handler
                 // would be raised on the message loop. Run rethrows it once ShowDialog returns.
-                _error = ex;
+                if (!(ex is OperationCanceledException && Cancelled))
+                    _error = ex;
             }
             finally
             {
