@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
 using BudgieBackupSysTray;
@@ -78,13 +79,18 @@ public class ScheduleTests : IDisposable
     {
         // No drive Q: on this PC.
         string file = WriteBackupFile("Offsite", @"Q:\Budgie Backups", unattended: true);
+        string good = WriteBackupFile("Local", Path.Combine(Temp, "dest"), unattended: true);
         var existing = new ScheduleEntry { FilePath = file, BackupName = "Offsite", TaskName = "Budgie Backup - Offsite" };
         List<string> rows = new();
         string verdict = "";
+        bool redropped = false;
 
         bool saved = Drive(() => ScheduleMenu.ShowEditor(existing), form =>
         {
             if (Field<Button>(form, "_btnRecheck").Enabled == false) return false;
+            // The Offsite file dropped again while the check of a good one is still running is
+            // checked in its turn: the good file's report must not enable OK.
+            if (!redropped) { Drop(form, good); Drop(form, file); redropped = true; return false; }
             verdict = Field<Label>(form, "_lblVerdict").Text;
             rows = Field<ListView>(form, "_checks").Items.Cast<ListViewItem>().Select(i => i.Text + " " + i.SubItems[2].Text).ToList();
             Assert.False(Field<Button>(form, "_btnOk").Enabled);
@@ -193,6 +199,18 @@ public class ScheduleTests : IDisposable
             key.SetValue("Days", " Monday , friday,,nonsense ");
         }
         Assert.Equal(new[] { DayOfWeek.Monday, DayOfWeek.Friday }, Assert.Single(ScheduleStore.LoadAll()).Days);
+    }
+
+    [Fact]
+    public void TheTimeSavedUnderACultureWithADotTimeSeparatorReadsBack()
+    {
+        var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        culture.DateTimeFormat.TimeSeparator = ".";
+        var before = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = culture;
+        try { Assert.True(ScheduleStore.Save(new ScheduleEntry { FilePath = @"C:\x.budgiebackup", TaskName = "Budgie Backup - Evening", TimeOfDay = new TimeSpan(21, 30, 0) })); }
+        finally { CultureInfo.CurrentCulture = before; }
+        Assert.Equal(new TimeSpan(21, 30, 0), Assert.Single(ScheduleStore.LoadAll()).TimeOfDay);
     }
 
     // --- helpers -----------------------------------------------------------------------------
