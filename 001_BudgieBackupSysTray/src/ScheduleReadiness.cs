@@ -305,7 +305,7 @@ namespace BudgieBackupSysTray
             {
                 // Adds a 5% margin. Example: a 10,000,000,000-byte payload needs 10,500,000,000
                 // bytes free. The cast truncates the fraction.
-                long need = (long)(payload * 1.05);
+                long need = (long)(payload * AppConstants.ScheduleFreeSpaceHeadroom);
                 // Zip output is USUALLY smaller than the source, so "need" is a
                 // worst case and the wording says so.
                 if (vol.FreeBytes < need)

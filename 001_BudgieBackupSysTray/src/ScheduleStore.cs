@@ -140,7 +140,7 @@ internal static class ScheduleStore
             {
                 // Stops after 50 readable entries. Sub keys skipped as unreadable or fileless
                 // don't count toward the cap, so more than 50 names may be visited.
-                if (result.Count >= 50)
+                if (result.Count >= AppConstants.MaxSchedules)
                 {
                     VerboseLog.Write("Schedule: more than 50 entries in the registry - the rest were ignored.");
                     break;
