@@ -168,7 +168,7 @@ internal sealed class BackupStatsReader
                 // Progress is capped at 100 and a zero threshold gives 0 rather than dividing by
                 // zero; the cast truncates, so 99.9% shows as 99.
                 int pct  = def.Threshold > 0 ? (int)(n * 100.0 / def.Threshold) : 0; if (pct > 100) pct = 100;
-                (cloud ? cloudToGo : toGo).AppendLine($"  {def.Symbol}  {def.Label}   {Trim(n)} / {Trim(def.Threshold)}  ({pct}%)");
+                (cloud ? cloudToGo : toGo).AppendLine($"  {def.Symbol}  {def.Label}   {CompactNumber(n)} / {CompactNumber(def.Threshold)}  ({pct}%)");
             }
         }
 
@@ -209,13 +209,13 @@ internal sealed class BackupStatsReader
     /// Compacts a count with decimal steps, e.g. 1,250,000 -&gt; "1.3M" and 999 -&gt; "999";
     /// invariant culture keeps the dot as decimal separator.
     /// </summary>
-    private static string Trim(double v) =>
+    private static string CompactNumber(double v) =>
         v >= 1e9 ? (v / 1e9).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "B"
       : v >= 1e6 ? (v / 1e6).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "M"
       : v >= 1e3 ? (v / 1e3).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "k"
       : v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
 
-    private static string HumanCount(long n) => Trim(n);
+    private static string HumanCount(long n) => CompactNumber(n);
 
     /// <summary>GB total → human-readable size (PB above 1 PB, TB above 1 TB, GB above 1 GB, else MB).
     /// 1 PB = 1024*1024 GB; 1 TB = 1024 GB (binary, matches the rest of BUDGIE's sizing).</summary>

@@ -106,13 +106,13 @@ internal static class DebugFolders
                 // The value names the .exe, possibly quoted and with environment variables, for
                 // example "%ProgramFiles%\App\Run.exe" becomes C:\Program Files\App\Run.exe before
                 // its folder is taken.
-                var folder = Environment.ExpandEnvironmentVariables( raw.Trim().Trim( '"' ) );
+                var exePath = Environment.ExpandEnvironmentVariables( raw.Trim().Trim( '"' ) );
                 // A bare file name with no folder gives an empty directory and is skipped rather
                 // than resolving against the working directory.
-                var installDir = Path.GetDirectoryName( folder );
+                var installDir = Path.GetDirectoryName( exePath );
                 if ( string.IsNullOrWhiteSpace( installDir ) )
                 {
-                    VerboseLog.Write( "DebugFolders: could not take a folder from '" + folder + "'." );
+                    VerboseLog.Write( "DebugFolders: could not take a folder from '" + exePath + "'." );
                     continue;
                 }
 
@@ -193,8 +193,7 @@ internal static class DebugFolders
                 {
                     // A file that vanishes or cannot be read still counts as one file but adds
                     // zero bytes, so the byte total can be lower than the space actually freed.
-                    var length = new FileInfo( file ).Length ;
-                    bytes +=length;
+                    bytes += new FileInfo( file ).Length;
                 }
                 catch
                 {

@@ -449,8 +449,7 @@ public sealed class FormLoadProgress : Form
                 : $"{s.ElapsedMs} ms";
             SizeF ts = g.MeasureString(t, _fTime!);
             // Slow steps are shown in the warning colour.
-            Color tc = s.ElapsedMs >= 1000 ? WarnOrange : TextGray;
-            using var tb = new SolidBrush(tc);
+            using var tb = new SolidBrush(s.ElapsedMs >= 1000 ? WarnOrange : TextGray);
             g.DrawString(t, _fTime!, tb, r.Right - PadLeft - ts.Width, r.Y + (RowHeight - ts.Height) / 2f);
         }
     }

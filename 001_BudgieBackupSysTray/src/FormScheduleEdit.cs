@@ -469,40 +469,40 @@ namespace BudgieBackupSysTray
                 return;
             }
 
-            Im("Backup name", _info.BackupName, "Names the task and the destination folder");
-            Im("Computer", _info.Computer,
+            AddPropertyRow("Backup name", _info.BackupName, "Names the task and the destination folder");
+            AddPropertyRow("Computer", _info.Computer,
                 "Must be this PC - Run Budgie Backup refuses a foreign file", _info.IsThisComputer ? null : Color.Firebrick);
-            Im("Primary location", _info.BackupToPrimary ? _info.PrimaryBackupLocation : "(switched off)",
+            AddPropertyRow("Primary location", _info.BackupToPrimary ? _info.PrimaryBackupLocation : "(switched off)",
                 "Where the backup is written", _info.BackupToPrimary ? null : Color.Firebrick);
-            Im("Secondary location", _info.BackupToSecondary ? (_info.SecondaryBackupLocation.Length > 0 ? _info.SecondaryBackupLocation : "(none set)") : "(switched off)",
+            AddPropertyRow("Secondary location", _info.BackupToSecondary ? (_info.SecondaryBackupLocation.Length > 0 ? _info.SecondaryBackupLocation : "(none set)") : "(switched off)",
                 "The second copy, made from the first");
-            Im("Approximate size", _info.ApproxSize + (_info.CopyBytes > 0 ? "   (copy steps: " + BudgieBackupFileInfo.FormatSize(_info.CopyBytes) + ")" : ""),
+            AddPropertyRow("Approximate size", _info.ApproxSize + (_info.CopyBytes > 0 ? "   (copy steps: " + BudgieBackupFileInfo.FormatSize(_info.CopyBytes) + ")" : ""),
                 "Checked against free space on both destinations");
-            Im("Files / folders", _info.ApproxNumFiles + " files, " + _info.ApproxNumDirectories + " folders", "Scan-time estimate from Create Budgie Backup File");
-            Im("Compress to zip", _info.CompressToZip ? "Yes (" + _info.CompressionLevel + ")" : "No", "Decides whether the 4 GB single-file limit can bite");
-            Im("Force split under 4 GB", _info.ForceSplitZipUnder4GB ? "Yes" : "No", "Needed for a FAT32 destination over 4 GB");
-            Im("Auto start backup", _info.AutoStartBackup ? "Yes" : "No - the run would wait for a person",
+            AddPropertyRow("Files / folders", _info.ApproxNumFiles + " files, " + _info.ApproxNumDirectories + " folders", "Scan-time estimate from Create Budgie Backup File");
+            AddPropertyRow("Compress to zip", _info.CompressToZip ? "Yes (" + _info.CompressionLevel + ")" : "No", "Decides whether the 4 GB single-file limit can bite");
+            AddPropertyRow("Force split under 4 GB", _info.ForceSplitZipUnder4GB ? "Yes" : "No", "Needed for a FAT32 destination over 4 GB");
+            AddPropertyRow("Auto start backup", _info.AutoStartBackup ? "Yes" : "No - the run would wait for a person",
                 "Without it a scheduled run never starts", _info.AutoStartBackup ? null : Color.Firebrick);
-            Im("Auto replace backup", _info.AutoRepalceBackup ? "Yes" : "No - the second run onwards would ask",
+            AddPropertyRow("Auto replace backup", _info.AutoRepalceBackup ? "Yes" : "No - the second run onwards would ask",
                 "Without it every repeat run stops on a prompt", _info.AutoRepalceBackup ? null : Color.Firebrick);
-            Im("Skip validation dialog", _info.AutoDoNotShowValidationPassedIfOK ? "Yes" : "No - a report is shown first",
+            AddPropertyRow("Skip validation dialog", _info.AutoDoNotShowValidationPassedIfOK ? "Yes" : "No - a report is shown first",
                 "Leaves a window behind after every run", _info.AutoDoNotShowValidationPassedIfOK ? null : Color.DarkOrange);
-            Im("Exit when complete", _info.ExitOnComplete ? "Yes" : "No - the window stays open",
+            AddPropertyRow("Exit when complete", _info.ExitOnComplete ? "Yes" : "No - the window stays open",
                 "An open window makes the task look like it is still running", _info.ExitOnComplete ? null : Color.DarkOrange);
-            Im("Pause on lost focus", _info.PauseOnLostFocus ? "Yes - it would pause when not in front" : "No",
+            AddPropertyRow("Pause on lost focus", _info.PauseOnLostFocus ? "Yes - it would pause when not in front" : "No",
                 "A scheduled backup is rarely the front window", _info.PauseOnLostFocus ? Color.DarkOrange : null);
-            Im("Shut down when complete", _info.ShutdownOnComplete ? "Yes - this PC turns off afterwards" : "No",
+            AddPropertyRow("Shut down when complete", _info.ShutdownOnComplete ? "Yes - this PC turns off afterwards" : "No",
                 "Worth knowing before it happens at 2am", _info.ShutdownOnComplete ? Color.DarkOrange : null);
-            Im("Restore point step", _info.HasRestorePointStep ? "Ticked - needs administrator rights" : "Not ticked",
+            AddPropertyRow("Restore point step", _info.HasRestorePointStep ? "Ticked - needs administrator rights" : "Not ticked",
                 "Decides whether the task needs highest privileges");
-            Im("Steps", _info.Steps.Count(s => s.Checked) + " of " + _info.Steps.Count + " ticked, " + _info.CopyStepCount + " of them copy data",
+            AddPropertyRow("Steps", _info.Steps.Count(s => s.Checked) + " of " + _info.Steps.Count + " ticked, " + _info.CopyStepCount + " of them copy data",
                 "A file with no copy steps backs nothing up");
             // Newer formats are still listed, only marked orange.
-            Im("Format version", "v" + _info.FormatVersion, $"This build reads up to v{AppConstants.BudgieBackupMaxFormatVersion}",
+            AddPropertyRow("Format version", "v" + _info.FormatVersion, $"This build reads up to v{AppConstants.BudgieBackupMaxFormatVersion}",
                 _info.FormatVersion > AppConstants.BudgieBackupMaxFormatVersion ? Color.DarkOrange : null);
 
             var last = _info.LastRun;
-            Im("Runs recorded", _info.TotalRuns == 0 ? "Never run" : $"{_info.TotalRuns} ({_info.TotalRunsSuccess} ok, {_info.TotalRunsErrors} failed)" + (last != null ? " · last: " + last.Summary : ""),
+            AddPropertyRow("Runs recorded", _info.TotalRuns == 0 ? "Never run" : $"{_info.TotalRuns} ({_info.TotalRunsSuccess} ok, {_info.TotalRunsErrors} failed)" + (last != null ? " · last: " + last.Summary : ""),
                 "From the file's own run history");
 
             _props.EndUpdate();
@@ -800,7 +800,7 @@ namespace BudgieBackupSysTray
         /// Adds one row. A null value is shown as empty, and a null colour keeps the default text
         /// colour.
         /// </summary>
-        private void Im(string name, string value, string why, Color? colour = null)
+        private void AddPropertyRow(string name, string value, string why, Color? colour = null)
         {
             var item = _props.Items.Add(name);
             item.SubItems.Add(value ?? "");

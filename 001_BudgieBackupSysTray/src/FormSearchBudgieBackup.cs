@@ -32,7 +32,7 @@ namespace BudgieBackupSysTray
         // Worker threads post finds here; the UI thread drains via the timer —
         // so the worker never touches WinForms controls.
         private readonly ConcurrentQueue<Hit> _pending = new ConcurrentQueue<Hit>();
-        private volatile string _currentDrive = "";
+        private volatile string _currentFolder = "";
         public FormSearchBudgieBackup(Icon? icon)
         {
             Text = "Find Budgie Backup Files";
@@ -134,7 +134,7 @@ namespace BudgieBackupSysTray
             // list; a worker still winding down may enqueue a few more before it sees the cancel.
             while (_pending.TryDequeue(out _)) { }
             Interlocked.Exchange(ref _found, 0);
-            _currentDrive = "";
+            _currentFolder = "";
             _scanning = true;
             _btnRescan.Enabled = false;
             _status.Text = "Scanning…";
@@ -240,7 +240,7 @@ namespace BudgieBackupSysTray
                 var dir = stack.Pop();
                 // Written from several group tasks at once, so the status shows whichever folder
                 // was entered last, not one per drive.
-                _currentDrive = dir;
+                _currentFolder = dir;
                 FileInfo[]? files = null;
                 try
                 {
@@ -276,8 +276,7 @@ namespace BudgieBackupSysTray
                 // Refusing anything over 5 MiB (5 × 1024 × 1024 = 5,242,880 bytes) keeps a stray
                 // large file with this extension from being loaded whole.
                 if (fi.Length > MaxFileBytes) return "?";
-                var text = File.ReadAllText(path);
-                using var doc = JsonDocument.Parse(text);
+                using var doc = JsonDocument.Parse(File.ReadAllText(path));
                 if (doc.RootElement.ValueKind != JsonValueKind.Object) return "?";
                 foreach (var p in doc.RootElement.EnumerateObject())
                 {
@@ -342,11 +341,11 @@ namespace BudgieBackupSysTray
             var found = Interlocked.CompareExchange(ref _found, 0, 0);
             if (_scanning)
             {
-                var drive = _currentDrive;
+                var folder = _currentFolder;
                 // Paths longer than 60 characters become the first 57 plus an ellipsis, keeping
                 // the status line to one line.
-                if (drive.Length > 60) drive = drive.Substring(0, 57) + "…";
-                _status.Text = $"Scanning… {found} found" + (drive.Length > 0 ? "  ·  " + drive : "");
+                if (folder.Length > 60) folder = folder.Substring(0, 57) + "…";
+                _status.Text = $"Scanning… {found} found" + (folder.Length > 0 ? "  ·  " + folder : "");
             }
             else if (_pending.IsEmpty)
             {

@@ -247,10 +247,10 @@ namespace BudgieBackupSysTray
             IntPtr found = IntPtr.Zero;
             NativeMethods.EnumWindowsProc filter = (hWnd, _) =>
             {
-                NativeMethods.GetWindowThreadProcessId(hWnd, out uint owner);
+                NativeMethods.GetWindowThreadProcessId(hWnd, out uint windowPid);
                 // Returning true tells EnumWindows to keep going. The first window that passes
                 // every filter ends the enumeration with false.
-                if ((int)owner != pid) return true;
+                if ((int)windowPid != pid) return true;
                 if (!NativeMethods.IsWindowVisible(hWnd)) return true;
                 if (NativeMethods.GetWindowTextLength(hWnd) == 0) return true;
                 // Owned windows such as dialogs are skipped so that the top-level window that owns

@@ -628,17 +628,16 @@ namespace BudgieBackupSysTray.PhoneUpload
                 "default-src 'none'; style-src 'self' 'unsafe-inline'; script-src 'self'; connect-src 'self'; form-action 'self'; base-uri 'none'; frame-ancestors 'none'");
 
             string path = req.Path;
-            bool isHead = req.IsHead;
-            bool isGet = req.IsHead || req.IsGet;
+            bool isGetOrHead = req.IsHead || req.IsGet;
             bool isLogin = req.IsPost && path == "/login";
             bool isUpload = req.IsPost && path == "/upload";
             // HEAD is handled as a GET whose body is left out. Every route below therefore answers
             // HEAD with the same status and headers.
-            res.BodyOmitted = isHead;
+            res.BodyOmitted = req.IsHead;
 
             // Only GET/HEAD anywhere, POST /login and POST /upload pass this gate. A POST to any
             // other path is refused here, before routing.
-            if (!isGet && !isLogin && !isUpload)
+            if (!isGetOrHead && !isLogin && !isUpload)
             {
                 Send(res, 405, "text/plain; charset=utf-8", "Method not allowed");
                 UploadHttp.Write(stream, res);
