@@ -275,7 +275,7 @@ internal sealed class AboutForm : Form
 		sb.AppendLine($"    running now: {Environment.ProcessPath ?? "(unknown)"}");
 		sb.AppendLine();
 		sb.AppendLine($"Expected command: {AppPaths.BuildRunCommand() ?? "(none - no usable path)"}");
-		// inSync is false whenever there is no preference. Line 251 handles that case separately
+		// inSync is false whenever there is no preference. The "In sync" line below handles that case separately
 		// so "False" is never shown for an unrecorded preference.
 		var inSync = preference.HasValue && preference.Value == AppPaths.IsRunAtStartupEnabled();
 		sb.AppendLine($"In sync         : {(preference.HasValue ? inSync.ToString() : "no preference recorded yet")}");
