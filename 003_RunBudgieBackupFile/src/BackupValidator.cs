@@ -15,7 +15,7 @@ namespace RunBudgieBackupFile
     /// Why validate up-front: a zip archive is IMMUTABLE once written, so a backup
     /// that silently drops a missing source folder partway through would consume
     /// retention slots for a failure the user only discovers much later ("my backup
-    /// went all winter and I never noticed"). Issue #12: catching these early lets
+    /// went all winter and I never noticed"). Catching these early lets
     /// RunBudgieBackupFile stop with a message that names the broken step and tells
     /// the user exactly how to fix it in CreateBudgieBackupFile.
     /// </para>
@@ -23,7 +23,7 @@ namespace RunBudgieBackupFile
     /// <para>
     /// The checks mirror what RunBudgieBackupFile's step engine would actually hit:
     /// source folders (exist? not a file? not inside the destination?),
-    /// destination (drive exists and is really ready — issue #11,
+    /// destination (drive exists and is really ready,
     /// writable — probed with a real test file, removable drive connected),
     /// space (estimate the copy total against free space), and secondary-copy layout.
     /// </para>
@@ -43,8 +43,8 @@ namespace RunBudgieBackupFile
             ValidationReport rep = new ValidationReport();
 
             // Illegal characters in the BACKUP NAME become the target folder name.
-            // (They were silently remapped before, so Windows accepted it — issue #19
-            // item 1 — and the destination did not match what the user saw.)
+            // (They were silently remapped before, so Windows accepted it and the
+            // destination did not match what the user saw.)
             if (doc.BackupName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             {
                 // Invalid characters are collected without duplicates, so a name with three '?'
@@ -146,7 +146,7 @@ namespace RunBudgieBackupFile
             List<BudgieBackupStep> ticked = doc.Steps.Where(s => s.Checked).ToList();
 
             // ── BackupToSecondary combined with secondary-copy steps ──
-            // Issue #20: user unticked this but still got a failure. Explain the
+            // A user who unticked this could still get a failure. Explain the
             // interaction clearly at validation time.
             if (!doc.BackupToSecondary)
             {
@@ -206,7 +206,7 @@ namespace RunBudgieBackupFile
                                 break;
                             }
                             // Folder that EXISTS but is actually a file → CopyFolder fails later
-                            // with a confusing error (issue #19 item 2). Detect up-front.
+                            // with a confusing error. Detect up-front.
                             bool isFileNotDir;
                             // The out flag tells "exists but is a file" apart from "missing", so
                             // each case gets its own fix hint.
@@ -321,7 +321,7 @@ namespace RunBudgieBackupFile
                     case BackupTaskType.ExitAfterBackup:
                     case BackupTaskType.ShutdownAfterBackup:
                         {
-                            // Issue #19 item 7: option steps are SETTINGS, not hidden no-ops.
+                            // Option steps are SETTINGS, not hidden no-ops.
                             // Report what the user picked so the summary is not misleading.
                             bool? val = doc.OptionValueFor(step.TaskType);
                             // A null option value is shown as OFF.
