@@ -46,11 +46,11 @@ namespace RunBudgieBackupFile
             string summaryLine = BuildSummaryLine(summary);
             string tookHms = summary.Elapsed.ToString(@"hh\:mm\:ss");
 
-            // Step 4: write to the file (independent of the registry step - a failure in either
+            // Write to the file (independent of the registry step - a failure in either
             // one is caught and logged on its own, so it can never block the other).
             UpdateFile(filePath, success, summary.FilesCopied, summary.FoldersCopied, gb, hours, whenUtc, summaryLine, tookHms);
 
-            // Step 5: write to the registry (the global store + badge high-water marks). UpdateRegistry
+            // Write to the registry (the global store + badge high-water marks). UpdateRegistry
             // hands back the exact totals it just wrote (null if that failed), so the badge step
             // reuses the SAME numbers rather than re-reading them.
             BadgeTotals? afterTotals = UpdateRegistry(success, summary.FilesCopied, summary.FoldersCopied, gb, hours, whenUtc);
@@ -58,7 +58,7 @@ namespace RunBudgieBackupFile
             // step failed, no badge can be awarded from stale numbers.
             if (afterTotals.HasValue)
             {
-                // Step 6: badges - award any stat-quantity badge crossed by THIS run, from the
+                // Badges - award any stat-quantity badge crossed by THIS run, from the
                 // registry totals just updated. Best-effort; a failure here never un-writes the
                 // stats above.
                 UpdateBadges(afterTotals.Value);
@@ -92,7 +92,7 @@ namespace RunBudgieBackupFile
                 // The file is never recreated here. If it is missing, it is left missing.
                 if (!File.Exists(filePath))
                 {
-                    // The checklist file is gone. Skip; the registry store keeps the statistics (step 5).
+                    // The checklist file is gone. Skip; the registry store keeps the statistics (UpdateRegistry).
                     return;
                 }
                 // The size is checked before reading, so an oversized file is never loaded into
@@ -199,7 +199,7 @@ namespace RunBudgieBackupFile
 
         // ----------------------------------------------------------------- registry
         /// <summary>
-        /// Step 5 - update the independent per-user registry store and return the exact new
+        /// Update the independent per-user registry store and return the exact new
         /// totals it wrote.
         /// Returns null if the registry step failed (the caller then skips badges).
         /// </summary>
@@ -246,8 +246,8 @@ namespace RunBudgieBackupFile
 
         // ----------------------------------------------------------------- badges
         /// <summary>
-        /// Step 6: award every stat-quantity badge whose threshold this run just crossed.
-        /// totals is the registry state AFTER this run (step 5). One-way: each badge's date is
+        /// Award every stat-quantity badge whose threshold this run just crossed.
+        /// totals is the registry state AFTER this run (written by UpdateRegistry). One-way: each badge's date is
         /// written once. Best-effort - never affects the run or the already-written stats.
         /// </summary>
         private static void UpdateBadges(BadgeTotals totals)
