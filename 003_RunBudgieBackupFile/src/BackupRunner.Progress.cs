@@ -538,10 +538,9 @@ public partial class BackupRunner
         // Max is checked before each multiply so result * 10 cannot wrap for values up to
         // long.MaxValue / 10.
         long result = 0; bool seen = false; const long Max = long.MaxValue / 10;
-        var sbtLowerAscii = approx;
-        for (int i = 0; i < sbtLowerAscii.Length; i++)
+        for (int i = 0; i < approx.Length; i++)
         {
-            char c = sbtLowerAscii[i];
+            char c = approx[i];
             // Examples: "1,234.567" gives 1234567, "12 files" gives 12 (scanning stops at 'f'),
             // and "about 5" gives 0 because 'a' ends the scan before any digit.
             if (c >= '0' && c <= '9')

@@ -776,10 +776,10 @@ namespace RunBudgieBackupFile
                                         secplan.TotalBytes += flen;
                                     }
                                     Interlocked.Add(ref _overallTotal, secplan.TotalBytes);
-                                    string destProbe = Path.Combine(removableDest, doc.BackupName);
-                                    await CopyPlanAsync(secplan, destProbe, step, summary);
-                                    summary.RemovableTarget = destProbe;
-                                    CopyLogFilesTo(destRoot, destProbe);
+                                    string secondaryBackupFolder = Path.Combine(removableDest, doc.BackupName);
+                                    await CopyPlanAsync(secplan, secondaryBackupFolder, step, summary);
+                                    summary.RemovableTarget = secondaryBackupFolder;
+                                    CopyLogFilesTo(destRoot, secondaryBackupFolder);
                                 }
                                 break;
                             }

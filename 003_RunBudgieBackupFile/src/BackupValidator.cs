@@ -52,7 +52,7 @@ namespace RunBudgieBackupFile
                 string offending = new string(
                     doc.BackupName.Where(c => Path.GetInvalidFileNameChars().Contains(c))
                          .Distinct().ToArray());
-                Fail(ref rep, 0, "BackupName", ValidationSeverity.Error,
+                AddResult(ref rep, 0, "BackupName", ValidationSeverity.Error,
                     $"Backup name '{doc.BackupName}' contains characters that are invalid in a " +
                     $"folder name ({offending}), so the backup folder cannot be created.",
                     "Rename the backup in CreateBudgieBackupFile (letters, numbers, spaces, - and _ are safe) and re-save the file.");
@@ -76,7 +76,7 @@ namespace RunBudgieBackupFile
             // write probe is skipped as well.
             if (string.IsNullOrEmpty(destDrive))
             {
-                Fail(ref rep, 0, "SaveTo", ValidationSeverity.Error,
+                AddResult(ref rep, 0, "SaveTo", ValidationSeverity.Error,
                     $"The primary backup destination '{destRoot}' has no recognisable drive, so there is nowhere to copy your files to.",
                     "Check the 'Save to' path in the backup file - it must start with a drive letter (e.g. Z:\\) or a network share (\\\\server\\share). Fix it in CreateBudgieBackupFile and re-save.");
             }
@@ -90,7 +90,7 @@ namespace RunBudgieBackupFile
                 {
                     // When the drive is not ready, destDi is still set, so the write probe below
                     // runs anyway and usually adds a second SaveTo error.
-                    Fail(ref rep, 0, "SaveTo", ValidationSeverity.Error,
+                    AddResult(ref rep, 0, "SaveTo", ValidationSeverity.Error,
                         $"The primary backup drive {destDrive} is not available right now - Windows cannot see it, so nothing can be copied there.",
                         $"Plug the {destDrive} drive in (or reconnect the mapped network drive), wait for it to appear in File Explorer, then reopen this backup file.");
                 }
@@ -122,7 +122,7 @@ namespace RunBudgieBackupFile
                 {
                     // Any exception counts, including a missing drive or a path that is too long,
                     // and Windows' own message is passed through as is.
-                    Fail(ref rep, 0, "SaveTo", ValidationSeverity.Error,
+                    AddResult(ref rep, 0, "SaveTo", ValidationSeverity.Error,
                         $"A test file could not be written to '{doc.SaveTo}' - the backup would fail " +
                         $"on its very first copy. Windows said: {wex.Message}",
                         "Check the drive is not write-protected or full, that you have permission to write to that folder, and that RunBudgieBackupFile is running as administrator.");
@@ -130,14 +130,14 @@ namespace RunBudgieBackupFile
 
                 // No ERROR raised above for the destination = it is present and writable.
                 if (!rep.Results.Any(r => r.TaskName == "SaveTo" && r.Severity == ValidationSeverity.Error))
-                    Fail(ref rep, 0, "SaveTo", ValidationSeverity.Ok,
+                    AddResult(ref rep, 0, "SaveTo", ValidationSeverity.Ok,
                         $"Primary destination '{doc.SaveTo}' exists and is writable (test file written and removed).", "");
             }
 
             // Version check: version-1 files lack the explicit target marker, so the removable
             // drive had to be parsed from display text (unreliable). Warn so the user re-saves.
             if (doc.FormatVersion == 1)
-                Fail(ref rep, 0, "FormatVersion", ValidationSeverity.Warning,
+                AddResult(ref rep, 0, "FormatVersion", ValidationSeverity.Warning,
                     "This is a version-1 file - the removable-drive target must be parsed from display text, which is unreliable.",
                     "Re-save the backup with the latest CreateBudgieBackupFile to upgrade the file format.");
 
@@ -155,7 +155,7 @@ namespace RunBudgieBackupFile
                 var secondaryTicked = ticked.Where(s =>
                     BudgieBackupDocument.IsSecondaryTask(s.TaskType)).ToList();
                 if (secondaryTicked.Any())
-                    Fail(ref rep, 0, "BackupToSecondary", ValidationSeverity.Warning,
+                    AddResult(ref rep, 0, "BackupToSecondary", ValidationSeverity.Warning,
                         "This backup is set NOT to copy to a secondary location, so the secondary steps will be SKIPPED - your backup will exist in one place only (" + doc.PrimaryBackupLocation + ").",
                         "If you wanted a second copy, open the file in CreateBudgieBackupFile, turn the secondary destination back on and re-save.");
             }
@@ -163,7 +163,7 @@ namespace RunBudgieBackupFile
             // An empty step list is an error, but the loop still runs, so any other findings are
             // still reported.
             if (ticked.Count == 0)
-                Fail(ref rep, 0, "Steps", ValidationSeverity.Error,
+                AddResult(ref rep, 0, "Steps", ValidationSeverity.Error,
                     "No steps in this backup file are ticked - there is nothing for the backup to do.",
                     "Open the file in CreateBudgieBackupFile and tick at least one step (usually one or more 'CopyFolder' or 'CopyFile' steps), then re-save.");
 
@@ -177,7 +177,7 @@ namespace RunBudgieBackupFile
                 // drive raises no error when secondary copying is off.
                 if (doc.IsStepSuppressed(step))
                 {
-                    Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Ok,
+                    AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Ok,
                         "Will be SKIPPED - this backup is not copying to a secondary location.", "");
                     continue;
                 }
@@ -189,7 +189,7 @@ namespace RunBudgieBackupFile
                     // CreateBudgieBackupFile blocks the run instead of skipping a step silently.
                     case BackupTaskType.Unknown:
                         // No silent WarnAndContinue default any more: unknown = hard error.
-                        Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
+                        AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
                             "Task '" + step.TaskName + "' is not recognised by this version of RunBudgieBackupFile - it cannot be executed safely, so the backup will not start.",
                             "Update RunBudgieBackupFile to a newer version that understands this task, or untick the step in CreateBudgieBackupFile and re-save.");
                         break;
@@ -200,7 +200,7 @@ namespace RunBudgieBackupFile
                             CopyFolderInfo info = step.GetCopyInfo();
                             if (info == null || string.IsNullOrWhiteSpace(info.Path))
                             {
-                                Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
+                                AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
                                     "This CopyFolder step has no readable folder details (its embedded JSON is missing or corrupted), so RunBudgieBackupFile does not know what to copy.",
                                     "Re-create this step in CreateBudgieBackupFile and re-save the backup file.");
                                 break;
@@ -213,11 +213,11 @@ namespace RunBudgieBackupFile
                             if (!BackupPathSafety.IsUsableSourceDirectory(info.Path, out isFileNotDir))
                             {
                                 if (isFileNotDir)
-                                    Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
+                                    AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
                                         "'" + info.Path + "' is a FILE, but this step is set up to copy a folder.",
                                         "Open the file in CreateBudgieBackupFile and either point this step at a folder, or re-add the item as a single-file step, then re-save.");
                                 else
-                                    Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
+                                    AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
                                         "The source folder '" + info.Path + "' does not exist on this computer - it may have been moved, renamed or deleted since the backup file was created.",
                                         "Restore/reconnect the folder, or open the file in CreateBudgieBackupFile, point the step at the folder's new location (or untick it) and re-save.");
                                 break;
@@ -230,12 +230,12 @@ namespace RunBudgieBackupFile
                             // A partial scan still counts as valid. The warning only says the size
                             // total may be too low.
                             if (info.Partial)
-                                Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Warning,
+                                AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Warning,
                                     "The original scan of " + info.Path + " was partial (some folders unreadable) - size estimate may be low.",
                                     "Run CreateBudgieBackupFile as administrator and rescan the folder for an accurate size.");
                             // Successful steps are also reported (Ok), so the summary lists every
                             // ticked step.
-                            Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Ok,
+                            AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Ok,
                                 $"{info.Path} - ~{info.SizeMB:#,##0} MB, {info.FileCount:#,##0} files.", "");
                             break;
                         }
@@ -245,7 +245,7 @@ namespace RunBudgieBackupFile
                             CopyFolderInfo info = step.GetCopyInfo();
                             if (info == null || string.IsNullOrWhiteSpace(info.Path))
                             {
-                                Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
+                                AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
                                     "This CopyFile step has no readable file details (its embedded JSON is missing or corrupted), so RunBudgieBackupFile does not know what to copy.",
                                     "Re-create this step in CreateBudgieBackupFile and re-save the backup file.");
                                 break;
@@ -254,14 +254,14 @@ namespace RunBudgieBackupFile
                             // "is a FOLDER" message instead of "does not exist".
                             if (Directory.Exists(info.Path))
                             {
-                                Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
+                                AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
                                     "'" + info.Path + "' is a FOLDER, but this step is set up to copy a single file.",
                                     "Open the file in CreateBudgieBackupFile, remove this step and add the folder with 'Add a folder' instead, then re-save.");
                                 break;
                             }
                             if (!File.Exists(info.Path))
                             {
-                                Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
+                                AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
                                     "The file '" + info.Path + "' does not exist on this computer - it may have been moved, renamed or deleted since the backup file was created.",
                                     "Restore/reconnect the file, or open the backup in CreateBudgieBackupFile, remove this step (or re-add the file from its new location) and re-save.");
                                 break;
@@ -274,7 +274,7 @@ namespace RunBudgieBackupFile
                             // File paths are kept without a trailing slash. They are only tested
                             // as the inner side of a prefix match.
                             sourceFiles.Add(info.Path);
-                            Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Ok,
+                            AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Ok,
                                 $"{info.Path} - single file, {fileBytes:#,##0} bytes.", "");
                             break;
                         }
@@ -285,7 +285,7 @@ namespace RunBudgieBackupFile
                             string root = doc.GetRemovableRoot();
                             if (root.Length == 0)
                             {
-                                Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
+                                AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
                                     "The secondary (removable) drive target cannot be determined from this file, so the secondary copy step has nowhere to copy to.",
                                     "Re-save the backup with the latest CreateBudgieBackupFile so the secondary location is stored explicitly.");
                                 break;
@@ -295,18 +295,18 @@ namespace RunBudgieBackupFile
                             DriveInfo rdi = null;
                             try { rdi = new DriveInfo(root); } catch { }
                             if (rdi == null || !rdi.IsReady)
-                                Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
+                                AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Error,
                                     "The secondary backup drive " + root + " is not connected - the secondary copy step would fail.",
                                     $"Connect the {root} drive (check File Explorer shows it), then reopen this backup file. Or untick the secondary-copy steps in CreateBudgieBackupFile.");
                             else
-                                Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Ok,
+                                AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Ok,
                                     "Secondary target " + root + " is connected and ready.", "");
                             break;
                         }
                     case BackupTaskType.CompressAfterBackup:
                         // This is informational only. The compression level is shown but not
                         // checked.
-                        Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Ok,
+                        AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Ok,
                             $"Folders will be compressed straight into the zip while they are copied " +
                             $"(faster - no staged folder copies are made first). " +
                             $"Compression: {doc.GetCompressionLevelName()}.", "");
@@ -325,7 +325,7 @@ namespace RunBudgieBackupFile
                             // Report what the user picked so the summary is not misleading.
                             bool? val = doc.OptionValueFor(step.TaskType);
                             // A null option value is shown as OFF.
-                            Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Ok,
+                            AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Ok,
                                 "Setting - " + BudgieBackupDocument.OptionStepLabel(step.TaskType) + ": " + (val == true ? "ON." : "OFF."),
                                 "");
                             break;
@@ -334,7 +334,7 @@ namespace RunBudgieBackupFile
                     // and carries on.
                     case BackupTaskType.CreateRestorePoint:
                         if (!IsElevated())
-                            Fail(ref rep, step.Number, step.TaskName, ValidationSeverity.Warning,
+                            AddResult(ref rep, step.Number, step.TaskName, ValidationSeverity.Warning,
                                 "Creating a Windows restore point requires administrator rights - this step will be skipped (the rest of the backup is unaffected).",
                                 "Close RunBudgieBackupFile, right-click RunBudgieBackupFile.exe and choose 'Run as administrator'.");
                         break;
@@ -348,12 +348,12 @@ namespace RunBudgieBackupFile
             foreach (string srcFolder in sourceFolders)
             {
                 if (destNorm.StartsWith(srcFolder, StringComparison.OrdinalIgnoreCase))
-                    Fail(ref rep, 0, "SaveTo", ValidationSeverity.Error,
+                    AddResult(ref rep, 0, "SaveTo", ValidationSeverity.Error,
                         $"The destination {destRoot} is INSIDE source folder {srcFolder} - the backup would " +
                         "copy itself into itself forever and fill the drive.",
                         "Choose a destination that is not inside any of the folders being backed up (ideally a different drive).");
                 if (srcFolder.StartsWith(destNorm, StringComparison.OrdinalIgnoreCase))
-                    Fail(ref rep, 0, "SaveTo", ValidationSeverity.Error,
+                    AddResult(ref rep, 0, "SaveTo", ValidationSeverity.Error,
                         "Source folder " + srcFolder + " is inside the destination - the backup would try to copy its own output.",
                         "Remove that folder from the backup in CreateBudgieBackupFile, or move the destination elsewhere.");
             }
@@ -361,7 +361,7 @@ namespace RunBudgieBackupFile
             foreach (string srcFile in sourceFiles)
             {
                 if (srcFile.StartsWith(destNorm, StringComparison.OrdinalIgnoreCase))
-                    Fail(ref rep, 0, "SaveTo", ValidationSeverity.Error,
+                    AddResult(ref rep, 0, "SaveTo", ValidationSeverity.Error,
                         $"The file {srcFile} is inside the destination {destRoot} - the backup would try " +
                         "to copy its own output.",
                         "Remove that file from the backup in CreateBudgieBackupFile, or move the destination elsewhere.");
@@ -395,13 +395,13 @@ namespace RunBudgieBackupFile
                 foreach (string srcFolder in sourceFolders)
                 {
                     if (loc.StartsWith(srcFolder, StringComparison.OrdinalIgnoreCase))
-                        Fail(ref rep, 0, act, badSev,
+                        AddResult(ref rep, 0, act, badSev,
                             $"The {label} '{path.TrimEnd('\\')}' is INSIDE source folder {srcFolder} - " +
                             $"every run would back up the previous backups too, an ever-growing loop that fills the drive.",
                             $"Open the file in CreateBudgieBackupFile and choose a {label} outside every folder " +
                             "being backed up (ideally a different drive), then re-save.");
                     if (srcFolder.StartsWith(loc, StringComparison.OrdinalIgnoreCase))
-                        Fail(ref rep, 0, act, badSev,
+                        AddResult(ref rep, 0, act, badSev,
                             $"Source folder {srcFolder} is inside the {label} '{path.TrimEnd('\\')}' - " +
                             "the backup could overwrite the very files it is copying.",
                             $"Remove that folder from the backup in CreateBudgieBackupFile, or move the {label} elsewhere, then re-save the file.");
@@ -409,7 +409,7 @@ namespace RunBudgieBackupFile
                 foreach (string srcFile in sourceFiles)
                 {
                     if (srcFile.StartsWith(loc, StringComparison.OrdinalIgnoreCase))
-                        Fail(ref rep, 0, act, badSev,
+                        AddResult(ref rep, 0, act, badSev,
                             $"The file {srcFile} is inside the {label} '{path.TrimEnd('\\')}' - " +
                             "the backup could overwrite the very file it is copying.",
                             $"Remove that file from the backup in CreateBudgieBackupFile, or move the {label} elsewhere, then re-save the file.");
@@ -437,14 +437,14 @@ namespace RunBudgieBackupFile
                 // If free space cannot be read, it is taken as 0 and reported as a shortfall.
                 try { freeBytes = destDi.AvailableFreeSpace; } catch { /* left 0 */ }
                 if (freeBytes < needed)
-                    Fail(ref rep, 0, "FreeSpace", cloudish ? ValidationSeverity.Warning : ValidationSeverity.Error,
+                    AddResult(ref rep, 0, "FreeSpace", cloudish ? ValidationSeverity.Warning : ValidationSeverity.Error,
                         $"The destination drive has {freeBytes / (1024 * 1024):#,##0} MB free but this backup " +
                         $"needs ~{needed / (1024 * 1024):#,##0} MB" +
                         (compressSooner ? " (worst case - the zip will usually be smaller than the source)." : ".") +
                         (cloudish ? " That figure comes from the backup file and counts files this app will SKIP (exclusion rules, and online-only cloud files that are not on this PC), so the real requirement is smaller - possibly much smaller. RunBudgieBackupFile measures the true size itself and stops before copying anything if it genuinely will not fit." : " The backup would stop part-way through."),
                         $"Free up space on {destDrive} (delete old backups?) or choose a destination on a larger drive.");
                 else
-                    Fail(ref rep, 0, "FreeSpace", ValidationSeverity.Ok,
+                    AddResult(ref rep, 0, "FreeSpace", ValidationSeverity.Ok,
                         $"Destination has {freeBytes / (1024L * 1024 * 1024):#,##0} GB free - enough for " +
                         $"~{needed / (1024 * 1024):#,##0} MB.", "");
             }
@@ -482,9 +482,9 @@ namespace RunBudgieBackupFile
         }
 
         /// <summary>
-        /// Every outcome goes through here, Ok and Warning as well as Error, despite the name.
+        /// Every outcome goes through here, Ok and Warning as well as Error.
         /// </summary>
-        private static void Fail(ref ValidationReport rep, int step, string task,
+        private static void AddResult(ref ValidationReport rep, int step, string task,
             ValidationSeverity sev, string msg, string fix = "")
         {
             // Results keep the order they were added in: name, destination, format, secondary,

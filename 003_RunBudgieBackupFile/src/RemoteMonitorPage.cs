@@ -39,16 +39,16 @@ internal static class RemoteMonitorPage
         "  setTimeout(poll, 3000);\n" +
         "})();";
 
-    private static string E(string? s) => WebUtility.HtmlEncode(s ?? "");
+    private static string Html(string? s) => WebUtility.HtmlEncode(s ?? "");
 
     private static string Head(string title) =>
         "<!DOCTYPE html><html lang=\"en\"><head><meta charset=\"utf-8\">" +
         "<meta name=\"viewport\" content=\"width=device-width, initial-scale=1\">" +
-        "<title>" + E(title) + "</title><link rel=\"stylesheet\" href=\"/m.css\"></head>";
+        "<title>" + Html(title) + "</title><link rel=\"stylesheet\" href=\"/m.css\"></head>";
 
     public static string Shell(RemoteMonitorSnapshot s) =>
         Head("Budgie Backup - " + s.BackupName) +
-        "<body><main><h1>" + E(s.BackupName) + "</h1><p class=\"muted\">Budgie Backup " + E(s.AppVersion) +
+        "<body><main><h1>" + Html(s.BackupName) + "</h1><p class=\"muted\">Budgie Backup " + Html(s.AppVersion) +
         " - read-only progress page</p><div id=\"live\">" + Fragment(s) + "</div>" +
         "<p class=\"muted\"><a href=\"/logout\">Sign out</a></p></main><script src=\"/m.js\"></script></body></html>";
 
@@ -56,14 +56,14 @@ internal static class RemoteMonitorPage
     {
         var sb = new StringBuilder();
         int pct = Math.Max(0, Math.Min(100, s.PercentComplete));
-        sb.Append("<section><div class=\"state\">").Append(E(s.State)).Append(" - ")
+        sb.Append("<section><div class=\"state\">").Append(Html(s.State)).Append(" - ")
           .Append(pct.ToString(CultureInfo.InvariantCulture)).Append("%</div>")
           .Append("<div class=\"bar\"><span style=\"width:").Append(pct.ToString(CultureInfo.InvariantCulture)).Append("%\"></span></div>")
-          .Append("<div>").Append(E(s.Headline)).Append("</div>");
-        if (s.Detail.Length > 0) sb.Append("<div class=\"muted\">").Append(E(s.Detail)).Append("</div>");
-        if (s.StatusLine.Length > 0) sb.Append("<div class=\"muted\">").Append(E(s.StatusLine)).Append("</div>");
+          .Append("<div>").Append(Html(s.Headline)).Append("</div>");
+        if (s.Detail.Length > 0) sb.Append("<div class=\"muted\">").Append(Html(s.Detail)).Append("</div>");
+        if (s.StatusLine.Length > 0) sb.Append("<div class=\"muted\">").Append(Html(s.StatusLine)).Append("</div>");
         sb.Append("</section><section><dl class=\"grid\">");
-        void Row(string caption, string value) => sb.Append("<dt>").Append(caption).Append("</dt><dd>").Append(E(value)).Append("</dd>");
+        void Row(string caption, string value) => sb.Append("<dt>").Append(caption).Append("</dt><dd>").Append(Html(value)).Append("</dd>");
         if (s.PhaseText.Length > 0) Row("Phase", s.PhaseText);
         Row("Time left", s.EtaScope.Length > 0 ? s.EtaText + " (" + s.EtaScope + ")" : s.EtaText);
         Row("Elapsed", s.ElapsedText);
@@ -79,19 +79,19 @@ internal static class RemoteMonitorPage
             sb.Append("<section><ol>");
             foreach (var step in s.Steps)
                 sb.Append("<li value=\"").Append(step.Index.ToString(CultureInfo.InvariantCulture)).Append("\">")
-                  .Append(E(step.Name)).Append(" <span>").Append(E(step.Status)).Append("</span></li>");
+                  .Append(Html(step.Name)).Append(" <span>").Append(Html(step.Status)).Append("</span></li>");
             sb.Append("</ol></section>");
         }
         sb.Append("<p class=\"muted\">").Append(s.Finished ? "The backup is over. " : "")
-          .Append("Updated ").Append(E(s.UpdatedUtc.ToLocalTime().ToString("HH:mm:ss", CultureInfo.InvariantCulture))).Append("</p>");
+          .Append("Updated ").Append(Html(s.UpdatedUtc.ToLocalTime().ToString("HH:mm:ss", CultureInfo.InvariantCulture))).Append("</p>");
         return sb.ToString();
     }
 
     public static string Login(RemoteMonitorSnapshot s, string? error) =>
         Head("Budgie Backup - sign in") +
         "<body><div class=\"gate\"><form class=\"card\" method=\"post\" action=\"/login\">" +
-        "<h1>Budgie Backup</h1><p class=\"muted\">Watch " + E(s.BackupName.Length > 0 ? s.BackupName : "this backup") + "</p>" +
-        (string.IsNullOrEmpty(error) ? "" : "<p class=\"err\">" + E(error) + "</p>") +
+        "<h1>Budgie Backup</h1><p class=\"muted\">Watch " + Html(s.BackupName.Length > 0 ? s.BackupName : "this backup") + "</p>" +
+        (string.IsNullOrEmpty(error) ? "" : "<p class=\"err\">" + Html(error) + "</p>") +
         "<input name=\"p\" type=\"text\" inputmode=\"numeric\" autocomplete=\"one-time-code\" maxlength=\"6\" autofocus aria-label=\"Code\">" +
         "<button type=\"submit\">Sign in</button>" +
         "<p class=\"muted\">The code is on the backup computer's screen, next to the address.</p></form></div></body></html>";

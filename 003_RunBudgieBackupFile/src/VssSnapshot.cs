@@ -91,11 +91,11 @@ public sealed class VssSnapshot : IDisposable
     {
         // With Volume "N:\", "N:\Data\" gives DeviceObject + "\Data", and "N:" gives DeviceObject
         // alone.
-        var vol = livePath.TrimEnd('\\') + "\\";
-        if (!vol.StartsWith(Volume, StringComparison.OrdinalIgnoreCase))
+        var normalizedPath = livePath.TrimEnd('\\') + "\\";
+        if (!normalizedPath.StartsWith(Volume, StringComparison.OrdinalIgnoreCase))
             throw new ArgumentException($"Path '{livePath}' is not on volume {Volume}.");
 
-        string rest = vol.Substring(Volume.Length).TrimEnd('\\');
+        string rest = normalizedPath.Substring(Volume.Length).TrimEnd('\\');
         return rest.Length == 0 ? DeviceObject : DeviceObject + "\\" + rest;
     }
 
