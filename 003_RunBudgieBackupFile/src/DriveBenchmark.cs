@@ -129,7 +129,7 @@ namespace RunBudgieBackupFile
             var seconds = slice.TotalSeconds;
             // A rung is six cells, so the full four-rung ladder needs 24 × 0.7 = 16.8 s; 12.6 s
             // affords three rungs, 8.4 s two.
-            bool Affords(int rungs) { return seconds / (rungs * perRung) >= 0.7; }
+            bool Affords(int rungs) { return seconds / (rungs * perRung) >= BenchmarkBudget.MinCellSeconds; }
 
             if (Affords(ThreadCounts.Length)) return new[] { 1, 2, 3, 4 };
             // With three rungs, 1, 2 and 4 threads are kept, so both ends of the ladder are still
@@ -179,7 +179,7 @@ namespace RunBudgieBackupFile
             long oneLadder = SizeClasses.Sum(c => (long)FileCountFor(c) * FileBytesFor(c));
             // Counts the full four-rung ladder and file sizes before sector rounding, so it is an
             // upper bound on a shortened or truncated run.
-            return oneLadder * ThreadCounts.Length * 2;   // write pass and read pass
+            return oneLadder * ThreadCounts.Length * Directions.Length;   // write pass and read pass
         }
 
         // ------------------------------------------------------------------
@@ -494,7 +494,7 @@ namespace RunBudgieBackupFile
             // cellsLeft still counts the cell about to run: 14 s left over 6 cells gives each 2.33
             // s.
             TimeSpan share = TimeSpan.FromTicks(remain.Ticks / cellsLeft);
-            TimeSpan floor = TimeSpan.FromSeconds(0.7);
+            TimeSpan floor = TimeSpan.FromSeconds(BenchmarkBudget.MinCellSeconds);
             // The 0.7 s floor can push the sum of cells past the drive's end mark; the per-cell
             // Past check stops the ladder there.
             return share > floor ? share : floor;
@@ -564,7 +564,7 @@ namespace RunBudgieBackupFile
             int lastDone = 0;
             // Seconds of the previous pass; 0 means none has run yet, and then the headroom test
             // is skipped.
-            double known = 0;   // elapsed s of the last pass
+            double lastPassSeconds = 0;   // elapsed s of the last pass
 
             for (int rep = 0; rep < MaxReps; rep++)
             {
@@ -576,7 +576,7 @@ namespace RunBudgieBackupFile
                     // A later rep runs only if the cell still has headroom times the last pass
                     // left: a 2.0 s pass needs 2.7 s.
                     if (remainCell <= TimeSpan.Zero
-                        || (known > 0 && remainCell.TotalSeconds < known * RepHeadroom))
+                        || (lastPassSeconds > 0 && remainCell.TotalSeconds < lastPassSeconds * RepHeadroom))
                         break;
                 }
 
@@ -610,7 +610,7 @@ namespace RunBudgieBackupFile
                 }
                 // Kept even when the pass did no files, so the next rep's headroom check still
                 // uses real elapsed time.
-                known = seconds;
+                lastPassSeconds = seconds;
 
                 // A pass that finished nothing, or took no measurable time, adds no rep instead of
                 // a zero or infinite rate.
@@ -629,7 +629,7 @@ namespace RunBudgieBackupFile
                 }
 
                 // Settled spread stops the cell early.
-                if (reps.Count >= 2 && Spread(reps) <= SettledSpread) break;
+                if (reps.Count >= MinReps && Spread(reps) <= SettledSpread) break;
             }
 
             // No completed rep, so the sample reports zero rates with Reps 0; RunTarget reads
