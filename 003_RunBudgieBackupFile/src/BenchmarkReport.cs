@@ -168,13 +168,12 @@ public static class BenchmarkReport
             int count = rec.Samples?.Count ?? 0;
             // The "of 24" totals mirror the 24-cell grid in BenchmarkRecord and must change with
             // it.
-            string reason = rec.StopReason switch
+            return rec.StopReason switch
             {
                 "cancelled" => $"stopped after {count} of 24 tests",
                 "fewer thread counts, to fit the limit" => $"all {count} tests done, but over fewer thread counts to fit the {rec.BudgetSeconds}s limit",
                 _ => $"measured {count} of 24 tests before the {rec.BudgetSeconds}s limit",
             };
-            return reason;
         }
 
         if (rec.Samples is not null && rec.Samples.Any(s => s.Truncated))
