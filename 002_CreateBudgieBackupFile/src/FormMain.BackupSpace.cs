@@ -155,25 +155,25 @@ namespace CreateBudgieBackupFile
             bool bPrimaryOn   = checkboxSaveBackupPrimaryTo != null && checkboxSaveBackupPrimaryTo.Checked;
             bool bSecondaryOn = checkBoxSaveBackupSecondaryTo != null && checkBoxSaveBackupSecondaryTo.Checked;
 
-            string sPrimaryDest   = bPrimaryOn   ? ((TextBox)textBoxlSaveBackupToPrimary)?.Text?.Trim() ?? ""   : "";
-            string sSecondaryDest = bSecondaryOn ? ((TextBox)textBoxlSaveBackupToSecondary)?.Text?.Trim() ?? "" : "";
+            string sPrimaryDest   = bPrimaryOn   ? textBoxlSaveBackupToPrimary?.Text?.Trim() ?? ""   : "";
+            string sSecondaryDest = bSecondaryOn ? textBoxlSaveBackupToSecondary?.Text?.Trim() ?? "" : "";
             bool bPrimaryReady    = _bSpaceFooterAllowed && sPrimaryDest.Length > 0;
 
             bPrimaryReady = true;
 
-            ((Control)label1StorageSpace).Text = bPrimaryReady
+            label1StorageSpace.Text = bPrimaryReady
                 ? "Primary and Secondary backup storage estimates"
                 : "Primary and Secondary backup storage estimates (soon)";
 
-            ((Control)labelPrimaryBackupSpace).Visible = bPrimaryReady;
-            ((Control)progressBarPrimaryBackupSpace).Visible = bPrimaryReady;
-            ((Control)labelPrimaryBackupSpaceStats).Visible = bPrimaryReady;
+            labelPrimaryBackupSpace.Visible = bPrimaryReady;
+            progressBarPrimaryBackupSpace.Visible = bPrimaryReady;
+            labelPrimaryBackupSpaceStats.Visible = bPrimaryReady;
 
             if (!bPrimaryReady)
             {
-                ((Control)progressBarSecondaryBackupSpace).Visible = false;
-                ((Control)labelSecondaryBackupSpace).Visible = false;
-                ((Control)labelSecondaryBackupSpaceStats).Visible = false;
+                progressBarSecondaryBackupSpace.Visible = false;
+                labelSecondaryBackupSpace.Visible = false;
+                labelSecondaryBackupSpaceStats.Visible = false;
                 return;
             }
 
@@ -189,17 +189,17 @@ namespace CreateBudgieBackupFile
             // shared drive is checked as 80 GiB against that drive's free space.
             long lReqEach   = bSharedDrive ? lRequired * 2 : lRequired;
 
-            ((Control)labelPrimaryBackupSpace).Text = ComposeBackupSpaceLabel("Primary Backup", sPrimaryDest);
+            labelPrimaryBackupSpace.Text = ComposeBackupSpaceLabel("Primary Backup", sPrimaryDest);
             ApplyBackupSpaceBar(progressBarPrimaryBackupSpace, labelPrimaryBackupSpaceStats, sPrimaryDest, bPrimaryOn, lReqEach, bScanning, bSharedDrive);
 
-            ((Control)progressBarSecondaryBackupSpace).Visible = bSecondaryOn;
-            ((Control)labelSecondaryBackupSpace).Visible = bSecondaryOn;
-            ((Control)labelSecondaryBackupSpaceStats).Visible = bSecondaryOn;
+            progressBarSecondaryBackupSpace.Visible = bSecondaryOn;
+            labelSecondaryBackupSpace.Visible = bSecondaryOn;
+            labelSecondaryBackupSpaceStats.Visible = bSecondaryOn;
             // The Secondary bar is drawn only when it is on. When off, its controls are hidden
             // rather than reset.
             if (bSecondaryOn)
             {
-                ((Control)labelSecondaryBackupSpace).Text = ComposeBackupSpaceLabel("Secondary Backup", sSecondaryDest);
+                labelSecondaryBackupSpace.Text = ComposeBackupSpaceLabel("Secondary Backup", sSecondaryDest);
                 ApplyBackupSpaceBar(progressBarSecondaryBackupSpace, labelSecondaryBackupSpaceStats, sSecondaryDest, true, lReqEach, bScanning, bSharedDrive);
             }
         }
@@ -214,8 +214,8 @@ namespace CreateBudgieBackupFile
             if (!bInUse || !TryGetDriveCapacity(sDestPath, out long totalBytes, out long usedBytes))
             {
                 bar.Maximum = 1; bar.Value = 0; SetProgressBarErrorState(bar, false);
-                ((Control)statsLabel).ForeColor = SystemColors.ControlText;
-                ((Control)statsLabel).Text = bInUse ? "Drive information is not available yet." : "No backup location has been chosen for this destination.";
+                statsLabel.ForeColor = SystemColors.ControlText;
+                statsLabel.Text = bInUse ? "Drive information is not available yet." : "No backup location has been chosen for this destination.";
                 return;
             }
             // The plan adds the required bytes to the space already used on the drive, not to an
@@ -224,8 +224,8 @@ namespace CreateBudgieBackupFile
             bar.Maximum = plan.MaximumGiB;
             bar.Value = plan.ValueGiB;
             SetProgressBarErrorState(bar, plan.OverCapacity);
-            ((Control)statsLabel).Text = ComposeBackupSpaceStats(usedBytes, lRequiredBytes, plan.FreeAfterBytes, bScanning, plan.OverCapacity, bSharedDrive);
-            ((Control)statsLabel).ForeColor = plan.OverCapacity ? Color.Red : SystemColors.ControlText;
+            statsLabel.Text = ComposeBackupSpaceStats(usedBytes, lRequiredBytes, plan.FreeAfterBytes, bScanning, plan.OverCapacity, bSharedDrive);
+            statsLabel.ForeColor = plan.OverCapacity ? Color.Red : SystemColors.ControlText;
         }
 
         private  void WireBackupTargetsEvents()
@@ -235,20 +235,20 @@ namespace CreateBudgieBackupFile
             if (_targetsEventsWired) return;
             _targetsEventsWired = true;
 
-            ((Control)buttonBrowseForPrimaryBackupLocation).Click   -= buttonBrowseForPrimaryBackupLocation_Click;
-            ((Control)buttonBrowseForPrimaryBackupLocation).Click   += buttonBrowseForPrimaryBackupLocation_Click;
-            ((Control)buttonBrowseForSecondaryBackupLocation).Click -= buttonBrowseForSecondaryBackupLocation_Click;
-            ((Control)buttonBrowseForSecondaryBackupLocation).Click += buttonBrowseForSecondaryBackupLocation_Click;
+            buttonBrowseForPrimaryBackupLocation.Click   -= buttonBrowseForPrimaryBackupLocation_Click;
+            buttonBrowseForPrimaryBackupLocation.Click   += buttonBrowseForPrimaryBackupLocation_Click;
+            buttonBrowseForSecondaryBackupLocation.Click -= buttonBrowseForSecondaryBackupLocation_Click;
+            buttonBrowseForSecondaryBackupLocation.Click += buttonBrowseForSecondaryBackupLocation_Click;
 
-            ((Control)buttonShowPrimaryDriveHealth).Click   -= buttonShowPrimaryDriveHealth_Click;
-            ((Control)buttonShowPrimaryDriveHealth).Click   += buttonShowPrimaryDriveHealth_Click;
-            ((Control)buttonShowSecondaryDriveHealth).Click -= buttonShowSecondaryDriveHealth_Click;
-            ((Control)buttonShowSecondaryDriveHealth).Click += buttonShowSecondaryDriveHealth_Click;
+            buttonShowPrimaryDriveHealth.Click   -= buttonShowPrimaryDriveHealth_Click;
+            buttonShowPrimaryDriveHealth.Click   += buttonShowPrimaryDriveHealth_Click;
+            buttonShowSecondaryDriveHealth.Click -= buttonShowSecondaryDriveHealth_Click;
+            buttonShowSecondaryDriveHealth.Click += buttonShowSecondaryDriveHealth_Click;
 
-            ((Control)textBoxBackupName).TextChanged -= textBoxBackupName_TextChanged;
-            ((Control)textBoxBackupName).TextChanged += textBoxBackupName_TextChanged;
-                ((Control)textBoxlSaveBackupToPrimary).TextChanged += (s, e) => { UpdateIconPrimary(); ValidateBackupTargets(); };
-                ((Control)textBoxlSaveBackupToSecondary).TextChanged += (s, e) => { UpdateIconSecondary(); ValidateBackupTargets(); };
+            textBoxBackupName.TextChanged -= textBoxBackupName_TextChanged;
+            textBoxBackupName.TextChanged += textBoxBackupName_TextChanged;
+                textBoxlSaveBackupToPrimary.TextChanged += (s, e) => { UpdateIconPrimary(); ValidateBackupTargets(); };
+                textBoxlSaveBackupToSecondary.TextChanged += (s, e) => { UpdateIconSecondary(); ValidateBackupTargets(); };
 
             // Checkbox toggles change which fields are enabled and what Secondary holds, so the
             // states are applied before validation reads the text.
@@ -285,8 +285,8 @@ namespace CreateBudgieBackupFile
 
             // A default name is put in place so the derived destination paths and name validation
             // always have a value to work from.
-            if (string.IsNullOrWhiteSpace(((Control)textBoxBackupName).Text)) ((Control)textBoxBackupName).Text = "MyBudgieBackup";
-            _sLastAppliedBackupName = ((Control)textBoxBackupName).Text.Trim();
+            if (string.IsNullOrWhiteSpace(textBoxBackupName.Text)) textBoxBackupName.Text = "MyBudgieBackup";
+            _sLastAppliedBackupName = textBoxBackupName.Text.Trim();
             // Pending paints are processed so the form is current before the screenshot and the
             // modal progress display.
             Application.DoEvents();
@@ -324,7 +324,7 @@ namespace CreateBudgieBackupFile
                     if (IsDisposed) return;
                     if (dest.Length > 0) { _sPrimaryFolder = dest; ApplyDestinationPaths(); }
                     prog.End(0, dest.Length > 0 ? LoadStepState.Done : LoadStepState.Warn,
-                        dest.Length > 0 ? ((TextBox)textBoxlSaveBackupToPrimary).Text
+                        dest.Length > 0 ? textBoxlSaveBackupToPrimary.Text
                                         : "no suitable internal drive found - you'll need to choose a folder");
 
                     prog.Begin(1, "scanning for USB and removable drives…");
@@ -338,7 +338,7 @@ namespace CreateBudgieBackupFile
                     if (IsDisposed) return;
                     if (sec.Length > 0) { _sSecondaryFolder = sec; ApplyDestinationPaths(); }
                     prog.End(1, sec.Length > 0 ? LoadStepState.Done : LoadStepState.Warn,
-                        sec.Length > 0 ? ((TextBox)textBoxlSaveBackupToSecondary).Text
+                        sec.Length > 0 ? textBoxlSaveBackupToSecondary.Text
                                        : "no external drive plugged in - the secondary copy is optional");
                     // With no secondary drive found, the optional copy is switched off so
                     // validation does not demand a location.
@@ -350,10 +350,10 @@ namespace CreateBudgieBackupFile
                     prog.Begin(2, "querying WMI for physical disk health…");
                     // Health is looked up from the text field, which holds the composed
                     // destination and not the bare folder.
-                    var pInfo = await DriveSmart.GetInfoRefreshingAsync(((TextBox)textBoxlSaveBackupToPrimary).Text);
+                    var pInfo = await DriveSmart.GetInfoRefreshingAsync(textBoxlSaveBackupToPrimary.Text);
                     if (IsDisposed) return;
                     prog.SetDetail("primary drive done - checking the secondary drive…");
-                    var sInfo = await DriveSmart.GetInfoRefreshingAsync(((TextBox)textBoxlSaveBackupToSecondary).Text);
+                    var sInfo = await DriveSmart.GetInfoRefreshingAsync(textBoxlSaveBackupToSecondary.Text);
                     if (IsDisposed) return;
                     // Log the cached drive properties once.
                     DriveSmart.LogAllOnce();
@@ -376,8 +376,8 @@ namespace CreateBudgieBackupFile
             _loadProgress = null;
 
             VerboseLog.Log(
-                $"Backup targets loaded. Primary='{((TextBox)textBoxlSaveBackupToPrimary).Text}' " +
-                $"Secondary='{((TextBox)textBoxlSaveBackupToSecondary).Text}'",
+                $"Backup targets loaded. Primary='{textBoxlSaveBackupToPrimary.Text}' " +
+                $"Secondary='{textBoxlSaveBackupToSecondary.Text}'",
                 VerboseLog.LogLevel.Normal);
 
             ApplyTargetCheckboxStates();
@@ -388,23 +388,23 @@ namespace CreateBudgieBackupFile
         private  void ApplyTargetCheckboxStates()
         {
             bool primaryOn = checkboxSaveBackupPrimaryTo.Checked;
-            ((Control)textBoxlSaveBackupToPrimary).Enabled = primaryOn;
-            ((Control)buttonBrowseForPrimaryBackupLocation).Enabled = primaryOn;
-            ((Control)buttonShowPrimaryDriveHealth).Enabled = primaryOn;
-            ((Control)labelDriveSpaceFreePrimary).Enabled = primaryOn;
+            textBoxlSaveBackupToPrimary.Enabled = primaryOn;
+            buttonBrowseForPrimaryBackupLocation.Enabled = primaryOn;
+            buttonShowPrimaryDriveHealth.Enabled = primaryOn;
+            labelDriveSpaceFreePrimary.Enabled = primaryOn;
 
             bool secondaryOn = checkBoxSaveBackupSecondaryTo.Checked;
-            ((Control)textBoxlSaveBackupToSecondary).Enabled = secondaryOn;
-            ((Control)buttonBrowseForSecondaryBackupLocation).Enabled = secondaryOn;
-            ((Control)buttonShowSecondaryDriveHealth).Enabled = secondaryOn;
-            ((Control)labelDriveSpaceFreeSecondary).Enabled = secondaryOn;
+            textBoxlSaveBackupToSecondary.Enabled = secondaryOn;
+            buttonBrowseForSecondaryBackupLocation.Enabled = secondaryOn;
+            buttonShowSecondaryDriveHealth.Enabled = secondaryOn;
+            labelDriveSpaceFreeSecondary.Enabled = secondaryOn;
 
             // When secondary is on, its field is derived from the chosen folder + backup name; when off, it is cleared.
             string sDerived = secondaryOn ? ComposeDestination(_sSecondaryFolder, _sLastAppliedBackupName) : "";
             // The text is written only when it differs. Each write raises TextChanged, which
             // revalidates and refreshes the icon.
-            if (!string.Equals(((Control)textBoxlSaveBackupToSecondary).Text, sDerived, StringComparison.Ordinal))
-                ((Control)textBoxlSaveBackupToSecondary).Text = sDerived;
+            if (!string.Equals(textBoxlSaveBackupToSecondary.Text, sDerived, StringComparison.Ordinal))
+                textBoxlSaveBackupToSecondary.Text = sDerived;
 
             UpdateFreeSpaceLabels();
         }
@@ -427,7 +427,7 @@ namespace CreateBudgieBackupFile
                 return "No " + sWhich + " backup location has been chosen. Click Browse to pick a folder.";
 
             // Guard-rail 2 + 1: backup name, then destination path (can it be created?)
-            if (!BackupPathValidator.IsBackupNameOK(((Control)textBoxBackupName).Text, out string sNameProblem))
+            if (!BackupPathValidator.IsBackupNameOK(textBoxBackupName.Text, out string sNameProblem))
                 return sNameProblem;
             if (!BackupPathValidator.IsBackupPathOK(sDest, out string sDestProblem, true))
                 return sDestProblem;
@@ -498,28 +498,28 @@ namespace CreateBudgieBackupFile
             if (!checkboxSaveBackupPrimaryTo.Checked)
                 sPrimaryProblem = "A Primary backup location is mandatory - tick \"Backup to a Primary backup Location\" and choose a folder.";
             else
-                sPrimaryProblem = DescribeDestinationProblem(((Control)textBoxlSaveBackupToPrimary).Text.Trim(), "Primary");
+                sPrimaryProblem = DescribeDestinationProblem(textBoxlSaveBackupToPrimary.Text.Trim(), "Primary");
 
             if (checkBoxSaveBackupSecondaryTo.Checked)
             {
-                sSecondaryProblem = DescribeDestinationProblem(((Control)textBoxlSaveBackupToSecondary).Text.Trim(), "Secondary");
+                sSecondaryProblem = DescribeDestinationProblem(textBoxlSaveBackupToSecondary.Text.Trim(), "Secondary");
                 // The "same location" check runs only after the Secondary path passes every other
                 // check, so only one Secondary message shows at a time.
-                if (sSecondaryProblem == null && BackupPathValidator.PathsAreSame(((Control)textBoxlSaveBackupToPrimary).Text.Trim(), ((Control)textBoxlSaveBackupToSecondary).Text.Trim()))
+                if (sSecondaryProblem == null && BackupPathValidator.PathsAreSame(textBoxlSaveBackupToPrimary.Text.Trim(), textBoxlSaveBackupToSecondary.Text.Trim()))
                     sSecondaryProblem = "The Secondary location is the same as the Primary location. A second copy only protects you if it goes somewhere different - ideally an external drive.";
             }
 
-            ((Control)labelPrimaryWarning).Text = sPrimaryProblem ?? "";
-            ((Control)labelPrimaryWarning).Visible = sPrimaryProblem != null;
+            labelPrimaryWarning.Text = sPrimaryProblem ?? "";
+            labelPrimaryWarning.Visible = sPrimaryProblem != null;
 
-            ((Control)labelSecondaryWarning).Text = sSecondaryProblem ?? "";
-            ((Control)labelSecondaryWarning).Visible = sSecondaryProblem != null;
+            labelSecondaryWarning.Text = sSecondaryProblem ?? "";
+            labelSecondaryWarning.Visible = sSecondaryProblem != null;
 
             bool bOK = sPrimaryProblem == null && sSecondaryProblem == null;
             _targetsValid = bOK;
             // Only the Targets panel owns the Next button state. On other panels the result is
             // still stored in _targetsValid for later use.
-            if (iSELECTED_WIZARD_PANEL == 1) ((Control)buttonNext).Enabled = bOK;
+            if (iSELECTED_WIZARD_PANEL == 1) buttonNext.Enabled = bOK;
             return bOK;
         }
 
@@ -527,11 +527,11 @@ namespace CreateBudgieBackupFile
         // Secondary turned off: short explanation instead of a number.
         private  void UpdateFreeSpaceLabels()
         {
-            ((Control)labelDriveSpaceFreePrimary).Text = DescribeDriveSpace(
-                ((Control)textBoxlSaveBackupToPrimary).Text, "The internal drive with the most space will be selected automatically");
-            ((Control)labelDriveSpaceFreeSecondary).Text = !checkBoxSaveBackupSecondaryTo.Checked
+            labelDriveSpaceFreePrimary.Text = DescribeDriveSpace(
+                textBoxlSaveBackupToPrimary.Text, "The internal drive with the most space will be selected automatically");
+            labelDriveSpaceFreeSecondary.Text = !checkBoxSaveBackupSecondaryTo.Checked
                 ? "Not in use - this backup will be saved to the Primary location only."
-                : DescribeDriveSpace(((Control)textBoxlSaveBackupToSecondary).Text,
+                : DescribeDriveSpace(textBoxlSaveBackupToSecondary.Text,
                     "The removable drive with the most free space will be selected automatically");
         }
 
