@@ -4,8 +4,8 @@ namespace CreateBudgieBackupFile
 {
     public partial class FormMain
     {
-        private const FileAttributes FileAttributeRecallOnOpen = (FileAttributes)0x00040000;         //FILE_ATTRIBUTE_RECALL_ON_OPEN
-        private const FileAttributes FileAttributeRecallOnDataAccess = (FileAttributes)0x00400000;   //FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS
+        private const FileAttributes FileAttributeRecallOnOpen = (FileAttributes)FILE_ATTRIBUTE_RECALL_ON_OPEN;
+        private const FileAttributes FileAttributeRecallOnDataAccess = (FileAttributes)FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS;
 
         //Attach a FileSystemWatcher to every Done folder that may be watched (rows flagged NoWatch are skipped).
         private void StartFolderWatchers()
@@ -102,7 +102,7 @@ namespace CreateBudgieBackupFile
 
                 // Both stamps are UTC, so the age is immune to local clock and daylight-saving
                 // shifts. Rows reverted here fall back to Pending, which the sizing pass picks up.
-                if ((DateTime.UtcNow - d.ChangedAtUtc).TotalMilliseconds >= 1500)   //quiet for ~1.5s -> stop waiting, revert to a pending rescan
+                if ((DateTime.UtcNow - d.ChangedAtUtc).TotalMilliseconds >= ChangedNoticeMs)   //quiet for ~1.5s -> stop waiting, revert to a pending rescan
                 {
                     d.State    = ScanState.Pending;
                     // Figures are zeroed so totals never mix old numbers with the new pass.

@@ -26,7 +26,7 @@ namespace CreateBudgieBackupFile
                 // Win32 progress bar state 2 paints the bar red (error) and 1 restores the normal
                 // colour. The Continuous style is set first so the state colour shows across the
                 // filled part.
-                SendMessage(bar.Handle, PBM_SETSTATE, bError ? 2 : 1, IntPtr.Zero);
+                SendMessage(bar.Handle, PBM_SETSTATE, bError ? PBST_ERROR : PBST_NORMAL, IntPtr.Zero);
             }
             catch (Exception ex) { VerboseLog.Log("SetProgressBarErrorState Exception." + Environment.NewLine + "Error details:" + Environment.NewLine + ex.Message, VerboseLog.LogLevel.High); }
         }

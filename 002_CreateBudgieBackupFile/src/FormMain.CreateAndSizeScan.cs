@@ -575,7 +575,7 @@ namespace CreateBudgieBackupFile
             // three. The media kind is compared with that exact text, so any other text gives a
             // single lane.
             int fanOut = jobs.Count > 0 && string.Equals(DriveMediaInfo.GetDriveMediaKind(jobs[0].Path), "Solid State Drive (Faster)", StringComparison.Ordinal)
-                ? Math.Min(3, jobs.Count) : 1;
+                ? Math.Min(SsdConcurrentScans, jobs.Count) : 1;
             if (fanOut <= 1)
             {
                 yield return jobs;
