@@ -21,16 +21,16 @@ namespace CreateBudgieBackupFile
     {
         private void LogSimpleSizeTotals()
         {
-            long num = 0L;
+            long totalBytes = 0L;
             VerboseLog.Log(" - Simple panel folder sizes:");
             foreach (SimpleSizeRow simpleSizeRow in _simpleSizeRows)
             {
                 // The total covers every row whether ticked or not; ticked items are totalled
                 // later on the next panel.
-                num += simpleSizeRow.TotalBytes;
+                totalBytes += simpleSizeRow.TotalBytes;
                 VerboseLog.Log("   - " + simpleSizeRow.LogName.PadRight(18) + ": " + ((simpleSizeRow.Paths.Count == 0) ? "(nothing on this PC)" : FormatSizeCompact(simpleSizeRow.TotalBytes)) + (simpleSizeRow.Partial ? " * (some folders could not be read)" : ""));
             }
-            VerboseLog.Log("   - Everything above adds up to " + FormatSizeCompact(num) + ". Ticked items only are totalled on the next panel.");
+            VerboseLog.Log("   - Everything above adds up to " + FormatSizeCompact(totalBytes) + ". Ticked items only are totalled on the next panel.");
         }
         private void ApplySimpleRowText(SimpleSizeRow row)
         {
@@ -68,21 +68,21 @@ namespace CreateBudgieBackupFile
             string text = FormatSizeCompact(totalBytes) + (row.Partial ? "*" : "") + (scanning ? "…" : "");
             // Forms are tried from widest to narrowest, and the first that fits the budget wins.
             // For example "(1.2 GB)" becomes "1.2 GB" and then "1.2GB".
-            string[] array = new string[3]
+            string[] candidates = new string[3]
             {
                 " (" + text + ")",
                 " " + text,
                 " " + text.Replace(" ", "")
             };
-            foreach (string text2 in array)
+            foreach (string candidate in candidates)
             {
-                if (SuffixWidth(row.Box, row.BaseText, text2) <= row.SuffixBudget)
+                if (SuffixWidth(row.Box, row.BaseText, candidate) <= row.SuffixBudget)
                 {
-                    return text2;
+                    return candidate;
                 }
             }
             // If nothing fits, the narrowest form is used anyway, so the size is never hidden.
-            return array[array.Length - 1];
+            return candidates[candidates.Length - 1];
         }
         private static int SuffixWidth(Control control, string baseText, string suffix)
         {
@@ -113,19 +113,19 @@ namespace CreateBudgieBackupFile
                 // The suffix may use only the free space between the checkbox's own preferred
                 // right edge and the nearest control to its right on the same row, keeping 6
                 // pixels of gap.
-                int num = box.Left + box.PreferredSize.Width;
-                int num2 = parent.ClientSize.Width - 6;
+                int preferredRight = box.Left + box.PreferredSize.Width;
+                int limit = parent.ClientSize.Width - SimpleSizeGutter;
                 foreach (Control control in parent.Controls)
                 {
                     // Only controls that overlap the checkbox vertically and start at or beyond
                     // its right edge can narrow the budget; each one found moves the limit left.
-                    if (!(control == box) && control.Top < box.Bottom && control.Bottom > box.Top && control.Left >= num && control.Left - 6 < num2)
+                    if (!(control == box) && control.Top < box.Bottom && control.Bottom > box.Top && control.Left >= preferredRight && control.Left - SimpleSizeGutter < limit)
                     {
-                        num2 = control.Left - 6;
+                        limit = control.Left - SimpleSizeGutter;
                     }
                 }
                 // A crowded row gives a budget of 0, never a negative one.
-                return Math.Max(0, num2 - num);
+                return Math.Max(0, limit - preferredRight);
             }
             catch (Exception ex)
             {
@@ -196,18 +196,18 @@ namespace CreateBudgieBackupFile
             // gives "1.50 TB".
             if (bytes >= 1099511627776L)
             {
-                return ((double)bytes / 1099511627776.0).ToString("#,##0.00") + " TB";
+                return (bytes / 1099511627776.0).ToString("#,##0.00") + " TB";
             }
             if (bytes >= 1073741824)
             {
-                double num = (double)bytes / 1073741824.0;
+                double gigabytes = bytes / 1073741824.0;
                 // Gigabytes keep one decimal below 100 and none from there on, so 12.3 GB and 123
                 // GB are about the same width.
-                return num.ToString((num >= 100.0) ? "#,##0" : "#,##0.0") + " GB";
+                return gigabytes.ToString((gigabytes >= 100.0) ? "#,##0" : "#,##0.0") + " GB";
             }
             if (bytes >= 1048576)
             {
-                return ((double)bytes / 1048576.0).ToString("#,##0") + " MB";
+                return (bytes / 1048576.0).ToString("#,##0") + " MB";
             }
             if (bytes >= 1024)
             {
