@@ -430,16 +430,16 @@ namespace CreateBudgieBackupFile
             {
                 if (it == null || it.Checked) continue;
                 if (it.SubItems.Count <= 1) continue;
-                string task = it.SubItems[1].Text;
+                string task = it.SubItems[ColIdxTaskName].Text;
                 string? suffix = null;
                 // Only copy steps carry stats JSON in the description column, so only they get a
                 // path suffix; this must produce the same key AddStep builds from keySuffix, or
                 // untick decisions would be lost on every rebuild.
-                if (it.SubItems.Count > 3 && it.SubItems[3].Text.StartsWith("{"))
+                if (it.SubItems.Count > 3 && it.SubItems[ColIdxTaskDesc].Text.StartsWith("{"))
                 {
                     // A description that starts with "{" but does not parse is keyed by task name
                     // alone rather than aborting the capture.
-                    try { suffix = JsonSerializer.Deserialize<StepStats>(it.SubItems[3].Text)?.Path; }
+                    try { suffix = JsonSerializer.Deserialize<StepStats>(it.SubItems[ColIdxTaskDesc].Text)?.Path; }
                     catch { }
                 }
                 unticked.Add(StepKey(task, suffix));
@@ -470,7 +470,7 @@ namespace CreateBudgieBackupFile
                 // Only ticked steps with stats JSON count; plain option steps add nothing to the
                 // totals.
                 if (it == null || !it.Checked || it.SubItems.Count <= 3) continue;
-                string desc = it.SubItems[3].Text;
+                string desc = it.SubItems[ColIdxTaskDesc].Text;
                 if (string.IsNullOrEmpty(desc) || desc[0] != '{') continue;
                 try
                 {
@@ -491,8 +491,8 @@ namespace CreateBudgieBackupFile
             // when saving, so it must be current before either runs.
             labelBackupSizeValue.Text = FormatBytes(bytes) + (partial ? " *" : "");
             foreach (ListViewItem it in listViewBackup.Items)
-                if (it != null && it.SubItems.Count > 4 && it.SubItems[1].Text == StepCheckPrimaryFreeSpace)
-                    it.SubItems[4].Text = $"CHECK_FREE_SPACE #?1?, > {labelBackupSizeValue.Text}";
+                if (it != null && it.SubItems.Count > 4 && it.SubItems[ColIdxTaskName].Text == StepCheckPrimaryFreeSpace)
+                    it.SubItems[ColIdxCommand].Text = $"CHECK_FREE_SPACE #?1?, > {labelBackupSizeValue.Text}";
             labelBackupFilesValue.Text = files.ToString("#,##0");
             labelBackupDirectoriesValue.Text = dirs.ToString("#,##0");
             buttonCreateBudgieBackupFile.Enabled = ticked > 0;
@@ -561,7 +561,7 @@ namespace CreateBudgieBackupFile
         // gets the ".zip" extension icon, everything else a SHELL32 icon.
         private string IconKeyForStep(ListViewItem it)
         {
-            string task = it.SubItems.Count > 1 ? it.SubItems[1].Text : "";
+            string task = it.SubItems.Count > 1 ? it.SubItems[ColIdxTaskName].Text : "";
 
             if (task.Equals(StepCopyFolder, StringComparison.OrdinalIgnoreCase) ||
                 task.Equals(StepCopyFile, StringComparison.OrdinalIgnoreCase))
@@ -570,7 +570,7 @@ namespace CreateBudgieBackupFile
                 try
                 {
                     if (it.SubItems.Count > 3)
-                        path = JsonSerializer.Deserialize<StepStats>(it.SubItems[3].Text)?.Path;
+                        path = JsonSerializer.Deserialize<StepStats>(it.SubItems[ColIdxTaskDesc].Text)?.Path;
                 }
                 catch (Exception e) { VerboseLog.Log("IconKeyForStep Exception." + Environment.NewLine + "Error details:" + Environment.NewLine + e.Message, VerboseLog.LogLevel.High); }
 
@@ -666,9 +666,9 @@ namespace CreateBudgieBackupFile
                 {
                     Number = int.TryParse(it.Text, out int n) ? n : file.Steps.Count + 1,
                     Checked = it.Checked,
-                    TaskName = it.SubItems.Count > 1 ? it.SubItems[1].Text : "",
-                    TaskDescription = it.SubItems.Count > 3 ? it.SubItems[3].Text : "",
-                    Command = it.SubItems.Count > 4 ? it.SubItems[4].Text : "",
+                    TaskName = it.SubItems.Count > 1 ? it.SubItems[ColIdxTaskName].Text : "",
+                    TaskDescription = it.SubItems.Count > 3 ? it.SubItems[ColIdxTaskDesc].Text : "",
+                    Command = it.SubItems.Count > 4 ? it.SubItems[ColIdxCommand].Text : "",
                     BackupType = it.Tag as string ?? ""
                 });
             }
