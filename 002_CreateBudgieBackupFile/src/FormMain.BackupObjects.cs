@@ -329,7 +329,7 @@ namespace CreateBudgieBackupFile
             return matched;
         }
 
-        /// <summary>SetupObjectsList, step 1: snapshot the custom rows the user added.</summary>
+        /// <summary>Snapshots the custom rows the user added, before SetupObjectsList clears the list.</summary>
         private List<BackupItem> CaptureCustomRows()
         {
             List<BackupItem> carriedCustomRows = new();
@@ -346,7 +346,7 @@ namespace CreateBudgieBackupFile
             return carriedCustomRows;
         }
 
-        /// <summary>SetupObjectsList, step 2: remember which backup source had which per-folder exclusions before the rebuild strands the old items.</summary>
+        /// <summary>Remembers which backup source had which per-folder exclusions before SetupObjectsList's rebuild strands the old items.</summary>
         private Dictionary<string, List<BackupExclusion>> CaptureExclusionsByPath()
         {
             Dictionary<string, List<BackupExclusion>> carriedExclusions = new(StringComparer.OrdinalIgnoreCase);
@@ -372,7 +372,7 @@ namespace CreateBudgieBackupFile
             return carriedExclusions;
         }
 
-        /// <summary>SetupObjectsList, step 4: put back any carried custom rows and matching per-folder exclusions that weren't rebuilt from a known profile folder.</summary>
+        /// <summary>After SetupObjectsList's rebuild, puts back any carried custom rows and matching per-folder exclusions that weren't rebuilt from a known profile folder.</summary>
         private void RestoreCarriedRows(List<BackupItem> carriedCustomRows, Dictionary<string, List<BackupExclusion>> carriedExclusions)
         {
             System.Windows.Forms.ListView lv = listViewBackupObjects;
@@ -448,11 +448,11 @@ namespace CreateBudgieBackupFile
             }
 
             // SetupObjectsList is re-run on every wizard edit / browser-wizard save, so a user's custom rows are not left behind by the clear below.
-            // SetupObjectsList, step 1: snapshot the custom rows the user added to this instance's list.
+            // First, snapshot the custom rows the user added to this instance's list.
             List<BackupItem> carriedCustomRows = CaptureCustomRows();
 
             // Per-folder exclusion lists are re-remembered onto the rebuilt rows below.
-            // SetupObjectsList, step 2: remember which backup source had which per-folder exclusions before the rebuild strands the old items.
+            // Then remember which backup source had which per-folder exclusions before the rebuild strands the old items.
             Dictionary<string, List<BackupExclusion>> carriedExclusions = CaptureExclusionsByPath();
 
             // Both snapshots must be taken before the watchers are disposed and the items cleared,
@@ -615,7 +615,7 @@ namespace CreateBudgieBackupFile
             AddAddRow(lv, "Add a folder", "Browse for any folder on this PC");
             AddAddRow(lv, "Add a file", "Browse for any file on this PC", true);
 
-            // SetupObjectsList, step 4: put back any carried custom rows and matching per-folder exclusions that weren't rebuilt from a known profile folder.
+            // Finally, put back any carried custom rows and matching per-folder exclusions that weren't rebuilt from a known profile folder.
             RestoreCarriedRows(carriedCustomRows, carriedExclusions);
 
             // Start the background folder size pass and refresh the totals.

@@ -426,7 +426,7 @@ namespace CreateBudgieBackupFile
             if (string.IsNullOrWhiteSpace(sDest))
                 return "No " + sWhich + " backup location has been chosen. Click Browse to pick a folder.";
 
-            // Guard-rail 2 + 1: backup name, then destination path (can it be created?)
+            // The backup name is checked first, then the destination path (can it be created?)
             if (!BackupPathValidator.IsBackupNameOK(textBoxBackupName.Text, out string sNameProblem))
                 return sNameProblem;
             if (!BackupPathValidator.IsBackupPathOK(sDest, out string sDestProblem, true))
