@@ -387,9 +387,8 @@ namespace CreateBudgieBackupFile
                     RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                 return fn => fn != null && rx.IsMatch(fn);
             }
-            string p = pattern;
             // Without wildcards, "rep" also matches "Report.docx".
-            return fn => fn != null && fn.IndexOf(p, StringComparison.OrdinalIgnoreCase) >= 0;
+            return fn => fn != null && fn.IndexOf(pattern, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         public static string NormalizeFolderPath(string path)

@@ -29,9 +29,9 @@ namespace CreateBudgieBackupFile
                 {
                     foreach (ManagementObject part in d.GetRelated("Win32_DiskPartition"))
                     {
-                        foreach (ManagementObject log in part.GetRelated("Win32_LogicalDisk"))
+                        foreach (ManagementObject logicalDisk in part.GetRelated("Win32_LogicalDisk"))
                         {
-                            string drv = ((string)log["DeviceID"]).ToUpperInvariant();
+                            string drv = ((string)logicalDisk["DeviceID"]).ToUpperInvariant();
                             // Win32_LogicalDisk DeviceID has the form "E:", so the first character
                             // is the drive letter. It is uppercased to match the lookup in IsUsb.
                             usb.Add(drv[0]);

@@ -24,7 +24,7 @@ public static class DriveSmart
             // Paths with no root, and UNC paths starting with a backslash, have no drive letter to
             // look up.
             if (string.IsNullOrEmpty(root) || root.StartsWith(@"\")) return null;
-            return cached.Result.TryGetValue(char.ToUpperInvariant(root[0]), out var info) ? info : (DriveSmartInfo)null;
+            return cached.Result.TryGetValue(char.ToUpperInvariant(root[0]), out var info) ? info : null;
         }
         catch (Exception ex) // from path and cache
         {
@@ -39,7 +39,7 @@ public static class DriveSmart
     {
         var info = GetInfoForPath(path);
         // Unknown is mapped to null so callers show no tag at all.
-        return info == null || info.Verdict == "Unknown" ? (string)null : info.Verdict;
+        return info == null || info.Verdict == "Unknown" ? null : info.Verdict;
     }
 
     /// <summary>
@@ -122,7 +122,6 @@ public static class DriveSmart
                 info.WmiStatus = d["Status"] as string ?? "";
                 info.Pnp = d["PNPDeviceID"] as string ?? "";
                 info.SizeBytes = GetU(d, "Size") ?? 0;
-                var dInfo = info;
 
                 foreach (ManagementObject part in d.GetRelated("Win32_DiskPartition"))
                     foreach (ManagementObject ld in part.GetRelated("Win32_LogicalDisk"))
@@ -130,13 +129,13 @@ public static class DriveSmart
                         var id = ld["DeviceID"] as string;
                         if (string.IsNullOrEmpty(id)) continue;
                         var ch = char.ToUpperInvariant(id[0]);
-                        dInfo.Letters.Add(ch);
+                        info.Letters.Add(ch);
                         // Letters are upper-cased keys; if a letter shows up under two disks, the
                         // later disk wins.
-                        letterMap[ch] = dInfo;
+                        letterMap[ch] = info;
                     }
 
-                disks.Add(dInfo);
+                disks.Add(info);
             }
         }
         catch (Exception ex)

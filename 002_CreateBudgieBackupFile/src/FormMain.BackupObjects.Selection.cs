@@ -583,11 +583,10 @@ namespace CreateBudgieBackupFile
             try { var fi = new FileInfo(filePath); len = fi.Length; lastWrite = fi.LastWriteTime; }
             catch (Exception ex) { VerboseLog.Log("AddCustomFileToBackup FileInfo Exception." + Environment.NewLine + "Error details:" + Environment.NewLine + ex.Message, VerboseLog.LogLevel.High); return false; }
 
-            string groupName = name; //no dedicated Files group; the file stands alone in the main list
             var lv = listViewBackupObjects;
             var item = new BackupItem
             {
-                Name = groupName,
+                Name = name,
                 Sub = $"File · {filePath} · {lastWrite:yyyy-MM-dd HH:mm} · → {PreviewBackupPath(filePath)}",
                 path = filePath,
                 Checked = true,
@@ -600,7 +599,7 @@ namespace CreateBudgieBackupFile
                 SizeMb = len / (1024 * 1024),
                 SizeBytes = len,          // true byte size is displayed
                 Partial = false,
-                Initial = FirstLetter(groupName),
+                Initial = FirstLetter(name),
                 Tint = Color.FromArgb(0x7A, 0x7A, 0x7A),
                 DriveKind = DriveMediaInfo.GetDriveMediaKind(filePath),
                 Icon = IconForPath(filePath),   // file-specific icon (or document fallback)

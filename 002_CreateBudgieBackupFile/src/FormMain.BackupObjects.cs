@@ -42,10 +42,10 @@ namespace CreateBudgieBackupFile
             lv.OwnerDraw = true;
             // ListView keeps DoubleBuffered non-public, so it is set through reflection; if the
             // property is not found the list simply paints without it.
-            System.Reflection.PropertyInfo propDBl = typeof(System.Windows.Forms.ListView).GetProperty("DoubleBuffered", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            if (propDBl != null)
+            System.Reflection.PropertyInfo doubleBufferedProperty = typeof(System.Windows.Forms.ListView).GetProperty("DoubleBuffered", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            if (doubleBufferedProperty != null)
             {
-                propDBl.SetValue(lv, true, null);
+                doubleBufferedProperty.SetValue(lv, true, null);
             }
 
             // The Explorer theme and the native double-buffer style both need the window handle,
@@ -101,12 +101,12 @@ namespace CreateBudgieBackupFile
                     return;
                 }
                 browseItem.Enabled = bi.IsFile ? System.IO.File.Exists(bi.path) : System.IO.Directory.Exists(bi.path);
-                string rightClickedFolderPath = null;
+                string rightClickedRoot = null;
                 try
                 {
                     // GetPathRoot can throw on a malformed path; the health item then stays
                     // disabled because the root is left null.
-                    rightClickedFolderPath = System.IO.Path.GetPathRoot(bi.path);
+                    rightClickedRoot = System.IO.Path.GetPathRoot(bi.path);
                 }
                 catch (Exception ex)
                 {
@@ -114,7 +114,7 @@ namespace CreateBudgieBackupFile
                 }
                 // A root starting with a backslash is a UNC share, for which no drive health is
                 // offered.
-                healthItem.Enabled = !string.IsNullOrEmpty(rightClickedFolderPath) && !rightClickedFolderPath.StartsWith("\\");
+                healthItem.Enabled = !string.IsNullOrEmpty(rightClickedRoot) && !rightClickedRoot.StartsWith("\\");
                 // Per-folder exclusions are offered only for rows that are backup sources; global
                 // exclusions are available from any real row.
                 exclusionsForFolderItem.Enabled = bi.IsBackupSource;
@@ -443,8 +443,7 @@ namespace CreateBudgieBackupFile
             {
                 // This reads the last row, so it must be called straight after the AddObject it
                 // refers to.
-                BackupItem previousRow = (BackupItem)lv.Items[lv.Items.Count - 1].Tag;
-                previousRow.NoWatch = true;
+                ((BackupItem)lv.Items[lv.Items.Count - 1].Tag).NoWatch = true;
             }
 
             // SetupObjectsList is re-run on every wizard edit / browser-wizard save, so a user's custom rows are not left behind by the clear below.

@@ -17,7 +17,7 @@ public partial class FormMain : Form
         string sWhich = bPrimary ? "Primary" : "Secondary";
         // This holds the OTHER destination's path box, which is the one compared against for the
         // "same location twice" check further down.
-        TextBox textArchiveField = bPrimary ? textBoxlSaveBackupToSecondary : textBoxlSaveBackupToPrimary;
+        TextBox otherDestinationBox = bPrimary ? textBoxlSaveBackupToSecondary : textBoxlSaveBackupToPrimary;
 
         using FolderBrowserDialog folderBrowserDialog = new()
         {
@@ -101,7 +101,7 @@ public partial class FormMain : Form
         }
 
         // Finally, the two destinations must not be the same place.
-        if (BackupPathValidator.PathsAreSame(sChosen, textArchiveField.Text))
+        if (BackupPathValidator.PathsAreSame(sChosen, otherDestinationBox.Text))
         {
             DialogLog.Show(
                 this,

@@ -696,18 +696,18 @@ namespace CreateBudgieBackupFile
         // ("None", "Fastest", "Optimal", "SmallestSize").
         internal static string MapCompressionLevel(string comboText)
         {
-            string a = (comboText ?? "").Trim().ToLowerInvariant();
+            string text = (comboText ?? "").Trim().ToLowerInvariant();
             // The prefix tests run first so the usual combo entries map exactly; e.g. "Best
             // (smallest)" gives "SmallestSize".
-            if (a.StartsWith("none")) return "None";
-            if (a.StartsWith("low")) return "Fastest";
-            if (a.StartsWith("medium")) return "Optimal";
-            if (a.StartsWith("best")) return "SmallestSize";
+            if (text.StartsWith("none")) return "None";
+            if (text.StartsWith("low")) return "Fastest";
+            if (text.StartsWith("medium")) return "Optimal";
+            if (text.StartsWith("best")) return "SmallestSize";
             // Looser matches for other spellings
-            if (a.Contains("smallest") || a.Contains("best")) return "SmallestSize";
-            if (a.Contains("medium") || a.Contains("optimal") || a.Contains("normal") || a.Contains("balanced")) return "Optimal";
-            if (a.Contains("store") || a.Contains("none")) return "None";
-            if (a.Contains("fast") || a.Contains("low")) return "Fastest";
+            if (text.Contains("smallest") || text.Contains("best")) return "SmallestSize";
+            if (text.Contains("medium") || text.Contains("optimal") || text.Contains("normal") || text.Contains("balanced")) return "Optimal";
+            if (text.Contains("store") || text.Contains("none")) return "None";
+            if (text.Contains("fast") || text.Contains("low")) return "Fastest";
             // Unrecognised text falls back to no compression rather than failing the save.
             return "None"; // no match at all
         }

@@ -31,11 +31,9 @@ namespace CreateBudgieBackupFile
             // Attempt the certificate dialog. Some Acronis builds are catalog-signed only (no embedded
             // signature), so the OS has nothing to show - don't leave the user wondering if the click worked.
 
-            bool bShown = CertificateViewer.ShowCertificate(_acronisVerifiedExePath, this.Handle);
-
             // False covers any case where the OS viewer could not be shown. The user always gets
             // either the certificate or this message, never silence.
-            if (!bShown)
+            if (!CertificateViewer.ShowCertificate(_acronisVerifiedExePath, this.Handle))
             {
                 VerboseLog.Log("  - No Acronis Certificate to Dispaly", VerboseLog.LogLevel.High);
 
@@ -357,7 +355,7 @@ namespace CreateBudgieBackupFile
             labelHelp.Text = "The Windows Videos folder is a default personal directory designed to store and organize your video files. It is located at C:\\Users\\[YourUsername]\\Videos. Windows automatically optimizes this folder with viewing layouts and media-centric properties to help you manage your digital video library.";
         }
 
-        void ShowAppData()
+        void ShowAppDataHelp()
         {
             labelHelp.Text = "C:\\Users\\%user%\\AppData is a hidden folder with three subfolders (Local, LocalLow and Roaming) along with other folders at the root. Roaming, is usually the most valuable one. If in doubt backup everything.";
         }
@@ -488,12 +486,12 @@ namespace CreateBudgieBackupFile
 
         private void checkBoxAppData_Enter(object sender, EventArgs e)
         {
-            ShowAppData();
+            ShowAppDataHelp();
         }
 
         private void checkBoxAppData_MouseMove(object sender, MouseEventArgs e)
         {
-            ShowAppData();
+            ShowAppDataHelp();
         }
 
         private void checkBoxAppDataLocal2_Enter(object sender, EventArgs e)
