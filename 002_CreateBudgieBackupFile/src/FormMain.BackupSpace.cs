@@ -519,7 +519,7 @@ namespace CreateBudgieBackupFile
             _targetsValid = bOK;
             // Only the Targets panel owns the Next button state. On other panels the result is
             // still stored in _targetsValid for later use.
-            if (iSELECTED_WIZARD_PANEL == 1) buttonNext.Enabled = bOK;
+            if (iSELECTED_WIZARD_PANEL == (int)WizardPanel.BackupTargets) buttonNext.Enabled = bOK;
             return bOK;
         }
 

@@ -507,7 +507,7 @@ public partial class FormMain : Form
 
         // There are three attempts at most. Each one after the first carries a preamble explaining
         // why the last attempt found nothing.
-        for (int attempt = 1; attempt <= 3; attempt++)
+        for (int attempt = 1; attempt <= SecondaryDrivePrompt.MaxPlugInAttempts; attempt++)
         {
             // Taken BEFORE the prompt, not after it has been answered: a drive that is
             // plugged in while this dialog is still on screen has to count as new
@@ -625,7 +625,7 @@ public partial class FormMain : Form
         // One button per drive. Capped defensively: a real second drive arrives alone,
         // and a page full of buttons would be its own way of being wrong
         Dictionary<TaskDialogButton, string> byButton = new();
-        const int iMAX_CHOICES = 6;
+        const int iMAX_CHOICES = SecondaryDrivePrompt.MaxDriveButtons;
 
         // At most six drive buttons are added, and any candidates past the sixth are not offered.
         for (int i = 0; i < listCandidates.Count && i < iMAX_CHOICES; i++)

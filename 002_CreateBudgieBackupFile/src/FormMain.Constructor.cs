@@ -71,6 +71,6 @@ public partial class FormMain
         WireDetailedPanelEvents();
 
         // Opens the wizard on the Disclaimer panel
-        ShowPanel(0);
+        ShowPanel((int)WizardPanel.Disclaimer);
     }
 }

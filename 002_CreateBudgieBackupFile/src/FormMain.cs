@@ -447,7 +447,7 @@ namespace CreateBudgieBackupFile
         {
             // Panel 3 is the only panel whose Next button this method controls. Calls on other
             // panels do nothing.
-            if (iSELECTED_WIZARD_PANEL == 3)
+            if (iSELECTED_WIZARD_PANEL == (int)WizardPanel.BackupSelectionDetailed)
                 buttonNext.Enabled = on;
         }
 
@@ -677,7 +677,7 @@ namespace CreateBudgieBackupFile
         {
             // F5 rescans only on the detailed panel and only once the list is ready. Elsewhere the
             // key falls through to normal handling. Returning true marks the key as handled.
-            if (keyData == Keys.F5 && iSELECTED_WIZARD_PANEL == 3 && _objectsListReady)
+            if (keyData == Keys.F5 && iSELECTED_WIZARD_PANEL == (int)WizardPanel.BackupSelectionDetailed && _objectsListReady)
             {
                 RescanAllObjects();
                 return true;
