@@ -310,7 +310,7 @@ namespace CreateBudgieBackupFile
             if (checkBoxBackupStepsStartDestFreeSpace.Checked)
                 AddStep(unticked, StepCheckPrimaryFreeSpace,
                     "Does the PrimaryBackupLocation have enough free space",
-                    $"CHECK_FREE_SPACE #?1?, > {labelBackupSizeValue.Text}");
+                    FreeSpaceCommand());
 
             // ---- folders and files, one step each ----
             if (s?.Folders != null)
@@ -419,6 +419,9 @@ namespace CreateBudgieBackupFile
                   $"and {f.FileCount:#,##0} files (size {size})";
         }
 
+        // The free-space step asks for the size the totals label shows.
+        private string FreeSpaceCommand() => $"CHECK_FREE_SPACE #?1?, > {labelBackupSizeValue.Text}";
+
         internal static string StepKey(string taskName, string? suffix)
             => string.IsNullOrEmpty(suffix) ? taskName : taskName + "|" + suffix;
 
@@ -492,7 +495,7 @@ namespace CreateBudgieBackupFile
             labelBackupSizeValue.Text = FormatBytes(bytes) + (partial ? " *" : "");
             foreach (ListViewItem it in listViewBackup.Items)
                 if (it != null && it.SubItems.Count > 4 && it.SubItems[ColIdxTaskName].Text == StepCheckPrimaryFreeSpace)
-                    it.SubItems[ColIdxCommand].Text = $"CHECK_FREE_SPACE #?1?, > {labelBackupSizeValue.Text}";
+                    it.SubItems[ColIdxCommand].Text = FreeSpaceCommand();
             labelBackupFilesValue.Text = files.ToString("#,##0");
             labelBackupDirectoriesValue.Text = dirs.ToString("#,##0");
             buttonCreateBudgieBackupFile.Enabled = ticked > 0;
