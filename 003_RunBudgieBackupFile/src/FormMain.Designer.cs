@@ -376,7 +376,7 @@ namespace RunBudgieBackupFile {
             pbStep.Dock = System.Windows.Forms.DockStyle.Top;
             pbStep.Height = 14;
             pbStep.Margin = new System.Windows.Forms.Padding(0, 8, 0, 0);
-            pbStep.Maximum = EtaRefreshMs;
+            pbStep.Maximum = 1000;
             pbStep.Name = "pbStep";
             pbStep.Style = System.Windows.Forms.ProgressBarStyle.Continuous;
             pbStep.TabIndex = 2;
@@ -386,7 +386,7 @@ namespace RunBudgieBackupFile {
             pbOverall.Dock = System.Windows.Forms.DockStyle.Top;
             pbOverall.Height = 8;
             pbOverall.Margin = new System.Windows.Forms.Padding(0, 4, 0, 0);
-            pbOverall.Maximum = EtaRefreshMs;
+            pbOverall.Maximum = 1000;
             pbOverall.Name = "pbOverall";
             pbOverall.Style = System.Windows.Forms.ProgressBarStyle.Continuous;
             pbOverall.TabIndex = 6;
@@ -978,7 +978,7 @@ namespace RunBudgieBackupFile {
             // 
             // timerUi
             //
-            timerUi.Interval = DbgMaxLines;
+            timerUi.Interval = 500;
             timerUi.Tick += TimerUi_Tick;
             // 
             // FormMain

@@ -29,9 +29,9 @@ namespace RunBudgieBackupFile
         internal static Label? _lblStepDetail;
 
         private const string AppBuild = "Alpha";
-        /// <summary>The progress bars run 0-1000.</summary>
+        /// <summary>The ETA is recalculated at most this often.</summary>
         private const int EtaRefreshMs = 1000;
-        /// <summary>Lines kept in the in-memory debug log; also the UI timer's interval in ms.</summary>
+        /// <summary>Lines kept in the in-memory debug log.</summary>
         private const int DbgMaxLines = 500;
         private const double PhaseAverageMaxWeight = 0.5;
         private const int RemoteMonitorDialogWaitMs = 5000;
